@@ -1,0 +1,13 @@
+using System.ComponentModel.Composition;
+using DesktopClient.Model;
+
+namespace DesktopClient.Logic.Features
+{
+    /// <summary>
+    /// Marker type for skins; behaviour is inherited from BaseFeature.
+    /// </summary>
+    [Export(typeof(BaseFeature))]
+    public class SkinFeature : BaseFeature
+    {
+    }
+}

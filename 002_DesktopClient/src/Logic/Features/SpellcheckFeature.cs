@@ -1,0 +1,13 @@
+using System.ComponentModel.Composition;
+using DesktopClient.Model;
+
+namespace DesktopClient.Logic.Features
+{
+    /// <summary>
+    /// Marker type; RedConnect mode turns it off through Disable.
+    /// </summary>
+    [Export(typeof (BaseFeature))]
+    public class SpellcheckFeature : BaseFeature
+    {
+    }
+}

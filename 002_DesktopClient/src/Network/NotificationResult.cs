@@ -1,0 +1,9 @@
+namespace DesktopClient.Network
+{
+    /// <summary>
+    /// Declares no members of its own.
+    /// </summary>
+    public class NotificationResult
+    {
+    }
+}
