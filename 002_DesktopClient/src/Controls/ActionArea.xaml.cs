@@ -3,11 +3,8 @@ using System.Windows;
 using System.Windows.Controls;
 
 using DesktopClient.Model;
-using DesktopClient.Model.Logic;
 
-using coversant.Metrics;
 
-using DesktopClient.Helpers;
 
 namespace DesktopClient.Controls
 {

@@ -32,7 +32,7 @@ namespace DesktopClient.Controls
 
         public QuickResponseEditControl()
         {
-            DefaultStyleKey = typeof(TagEditControl);
+            DefaultStyleKey = typeof(QuickResponseEditControl);
             GotFocus += (s,e) =>UpdateVisualState();
             LostFocus += (s, e) => UpdateVisualState();
 

@@ -4,10 +4,7 @@ using System.Windows.Controls;
 
 using DesktopClient.Logic;
 using DesktopClient.Model;
-using DesktopClient.Model.Settings;
 using System.Windows.Controls.Primitives;
-using DesktopClient.Window;
-using EventArgs = DesktopClient.Model.EventArgs;
 
 
 namespace DesktopClient.Controls

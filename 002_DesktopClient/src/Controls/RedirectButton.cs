@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using DesktopClient.Models.RedirectLogic;
-using DesktopClient.Service;
 using DesktopClient.Model;
 using DesktopClient.Properties;
 using DesktopClient.Model.Companies;

@@ -267,7 +267,7 @@ namespace DesktopClient.Controls
 			_areas[ActionAreaPlace.Name].ToX = left;
 			DrawSeparator(context, ref left);
 
-			if (App.Visitors.Columns["Visits"].Visibility == ColumnVisibility.Show)
+			if (App.Visitors.Columns["Visits"].Visibility == Visibility.Visible)
 			{
 				_areas[ActionAreaPlace.Visits].IsEnabled = true;
 				_areas[ActionAreaPlace.Visits].FromX = left;
@@ -281,7 +281,7 @@ namespace DesktopClient.Controls
 			else
 				_areas[ActionAreaPlace.Visits].IsEnabled = false;
 
-			if (App.Visitors.Columns["viewedPages"].Visibility == ColumnVisibility.Show)
+			if (App.Visitors.Columns["viewedPages"].Visibility == Visibility.Visible)
 			{
 				_areas[ActionAreaPlace.PageViews].IsEnabled = true;
 				_areas[ActionAreaPlace.PageViews].FromX = left;
@@ -295,7 +295,7 @@ namespace DesktopClient.Controls
 			else
 				_areas[ActionAreaPlace.PageViews].IsEnabled = false;
 
-			if (App.Visitors.Columns["LastUpdate"].Visibility == ColumnVisibility.Show)
+			if (App.Visitors.Columns["LastUpdate"].Visibility == Visibility.Visible)
 			{
 				_areas[ActionAreaPlace.LastUpdate].IsEnabled = true;
 				_areas[ActionAreaPlace.LastUpdate].FromX = left;
@@ -307,7 +307,7 @@ namespace DesktopClient.Controls
 			else
 				_areas[ActionAreaPlace.LastUpdate].IsEnabled = false;
 
-			if (App.Visitors.Columns["TimeOnSite"].Visibility == ColumnVisibility.Show)
+			if (App.Visitors.Columns["TimeOnSite"].Visibility == Visibility.Visible)
 			{
 				_areas[ActionAreaPlace.Time].IsEnabled = true;
 				_areas[ActionAreaPlace.Time].FromX = left;
@@ -320,7 +320,7 @@ namespace DesktopClient.Controls
 			else
 				_areas[ActionAreaPlace.Time].IsEnabled = false;
 
-			if (App.Visitors.Columns["Ip"].Visibility == ColumnVisibility.Show)
+			if (App.Visitors.Columns["Ip"].Visibility == Visibility.Visible)
 			{
 				left += 2;
 				_areas[ActionAreaPlace.Ip].IsEnabled = true;
@@ -332,7 +332,7 @@ namespace DesktopClient.Controls
 			else
 				_areas[ActionAreaPlace.Ip].IsEnabled = false;
 
-			if (App.Visitors.Columns["CurrentOperatorDisplayText"].Visibility == ColumnVisibility.Show)
+			if (App.Visitors.Columns["CurrentOperatorDisplayText"].Visibility == Visibility.Visible)
 			{
 				_areas[ActionAreaPlace.Operator].IsEnabled = true;
 				_areas[ActionAreaPlace.Operator].FromX = left;
@@ -343,7 +343,7 @@ namespace DesktopClient.Controls
 			else
 				_areas[ActionAreaPlace.Operator].IsEnabled = false;
 
-			if (App.Visitors.Columns["Organization"].Visibility == ColumnVisibility.Show)
+			if (App.Visitors.Columns["Organization"].Visibility == Visibility.Visible)
 			{
 				_areas[ActionAreaPlace.Organization].IsEnabled = true;
 				_areas[ActionAreaPlace.Organization].FromX = left;
@@ -354,7 +354,7 @@ namespace DesktopClient.Controls
 			else
 				_areas[ActionAreaPlace.Organization].IsEnabled = false;
 
-			if (App.Visitors.Columns["City"].Visibility == ColumnVisibility.Show)
+			if (App.Visitors.Columns["City"].Visibility == Visibility.Visible)
 			{
 				_areas[ActionAreaPlace.Country].IsEnabled = true;
 				_areas[ActionAreaPlace.Country].FromX = left;
@@ -369,7 +369,7 @@ namespace DesktopClient.Controls
 			else
 				_areas[ActionAreaPlace.Country].IsEnabled = false;
 
-			if (App.Visitors.Columns["OsWithIcon"].Visibility == ColumnVisibility.Show)
+			if (App.Visitors.Columns["OsWithIcon"].Visibility == Visibility.Visible)
 			{
 				left += 2;
 				_areas[ActionAreaPlace.Os].IsEnabled = true;
@@ -381,7 +381,7 @@ namespace DesktopClient.Controls
 			else
 				_areas[ActionAreaPlace.Os].IsEnabled = false;
 
-			if (App.Visitors.Columns["Browser"].Visibility == ColumnVisibility.Show)
+			if (App.Visitors.Columns["Browser"].Visibility == Visibility.Visible)
 			{
 				left += 2;
 				_areas[ActionAreaPlace.Browser].IsEnabled = true;

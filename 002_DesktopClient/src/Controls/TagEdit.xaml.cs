@@ -10,6 +10,7 @@ namespace DesktopClient.Controls
     {
         None,
         Text,
-        Selector
+        Selector,
+        ReadOnly
     }
 }

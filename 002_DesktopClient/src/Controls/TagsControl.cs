@@ -4,10 +4,8 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using DesktopClient.Localization;
 using DesktopClient.Logic;
 using DesktopClient.Model;
-using DesktopClient.Sys;
 using JetBrains.Annotations;
 using Microsoft.Expression.Interactivity.Core;
 
@@ -25,7 +23,7 @@ namespace DesktopClient.Controls {
         /// Создает <see cref="TagsControl" />
         /// </summary>
         public TagsControl() {
-            DefaultStyleKey = typeof (BusyIndicator);
+            DefaultStyleKey = typeof (TagsControl);
 
             AddCommand = new ActionCommand(obj => {
                                                var tag = (obj as VisitorTag) ?? new VisitorTag();

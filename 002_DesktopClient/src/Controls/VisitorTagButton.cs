@@ -4,6 +4,7 @@ using System.Windows.Media;
 using DesktopClient.Logic;
 using DesktopClient.Model;
 using System.Collections.ObjectModel;
+using System.Linq;
 
 namespace DesktopClient.Controls
 {
@@ -88,6 +89,12 @@ namespace DesktopClient.Controls
 
         private void _setColors()
         {
+            // The colour is that of the listed tag with this label, else that of the current tag.
+            VisitorTag tag = Tags != null ? Tags.FirstOrDefault(c => c.Label == Label) : null;
+            if (tag == null)
+                tag = CurrentTag;
+            if (tag != null)
+                MarkColor = (int)tag.MarkColor;
         }
     }
 }

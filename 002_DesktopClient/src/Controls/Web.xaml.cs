@@ -15,10 +15,8 @@ using DesktopClient.Logic;
 using DesktopClient.Model;
 using DesktopClient.Network;
 using DesktopClient.Properties;
-using DesktopClient.Sys;
 using DesktopClient.View;
 using JetBrains.Annotations;
-using JetBrains.Diagnostics;
 
 namespace DesktopClient.Controls {
     /// <summary>

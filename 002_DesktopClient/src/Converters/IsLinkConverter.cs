@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using DesktopClient.Model;
+using DesktopClient.View;
 
 namespace DesktopClient.Converters
 {

@@ -77,22 +77,22 @@ namespace DesktopClient.Logic
         }
 
         /// <summary>
-        /// These helpers have empty bodies, so calling them records nothing even in DEBUG builds.
+        /// Shorthands for Add with a fixed category.
         /// </summary>
         [Conditional("DEBUG")]
-        public void AddError(string message, string description = null, params object[] args) { }
+        public void AddError(string message, string description = null, params object[] args) { Add(DynamicLogCategory.Error, message, description, args); }
 
         [Conditional("DEBUG")]
-        public void AddWarning(string message, string description = null, params object[] args) { }
+        public void AddWarning(string message, string description = null, params object[] args) { Add(DynamicLogCategory.Warning, message, description, args); }
 
         [Conditional("DEBUG")]
-        public void AddInfo(string message, string description = null, params object[] args) { }
+        public void AddInfo(string message, string description = null, params object[] args) { Add(DynamicLogCategory.Info, message, description, args); }
 
         [Conditional("DEBUG")]
-        public void AddDebug(string message, string description = null, params object[] args) { }
+        public void AddDebug(string message, string description = null, params object[] args) { Add(DynamicLogCategory.Debug, message, description, args); }
 
         [Conditional("DEBUG")]
-        public void AddTrace(string message, string description = null, params object[] args) { }
+        public void AddTrace(string message, string description = null, params object[] args) { Add(DynamicLogCategory.Trace, message, description, args); }
 
         protected void OnAdded(DynamicLogItem item)
         {

@@ -1,5 +1,3 @@
-using Resources;
-
 namespace DesktopClient.Logic
 {
     /// <summary>

@@ -275,7 +275,7 @@ namespace DesktopClient.Logic
                     App.Settings.ReopenChatWhenAvailable = false;
                     Views.Controls.ChatTab.ChatViewControl.ChatSize.Vertical = new System.Windows.GridLength(400);
                 }
-                if (App.Connection.State == DesktopClient.Model.ConnectionState.Offline)
+                if (App.Connection.State == DesktopClient.Model.OnlineState.Offline)
                 {
                     App.Connection.GoOnline();
                 }

@@ -142,6 +142,15 @@ namespace DesktopClient.Logic
             _actions = App.Serialization.Deserialize(App.Settings.Hotkeys, new Dictionary<Hotkey, HotkeyAction>(), false);
 
             InitializeHardcodedHotkeys();
+
+            // From now on the bindings are written into the settings each time these are saved.
+            App.Settings.SettingsSaving -= OnSettingsSaving;
+            App.Settings.SettingsSaving += OnSettingsSaving;
+        }
+
+        private void OnSettingsSaving(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            Save();
         }
 
         private void SetDefaultHotkey(HotkeyAction action, Key key, bool ctrl, bool alt, bool shift)

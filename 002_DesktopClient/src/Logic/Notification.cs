@@ -117,6 +117,47 @@ namespace DesktopClient.Logic
         public NotificationCommands Commands { get; set; }
     }
 
+    /// <summary>
+    /// One notice shown in a notification area; Close removes it.
+    /// </summary>
+    public class NotificationMessage
+    {
+        public enum Types
+        {
+            Notification,
+            Warning,
+            Error
+        }
+
+        public string Message { get; private set; }
+
+        public string Area { get; private set; }
+
+        public Types Type { get; private set; }
+
+        public ICommand Close { get; set; }
+
+        public static NotificationMessage CreateNotification(string message, string area)
+        {
+            return new NotificationMessage { Message = message, Area = area, Type = Types.Notification };
+        }
+
+        public static NotificationMessage CreateWarning(string message, string area)
+        {
+            return new NotificationMessage { Message = message, Area = area, Type = Types.Warning };
+        }
+
+        public static NotificationMessage CreateError(string message, string area)
+        {
+            return new NotificationMessage { Message = message, Area = area, Type = Types.Error };
+        }
+
+        public override string ToString()
+        {
+            return Message;
+        }
+    }
+
     public class NotificationCommands
     {
         public NotificationCommands()

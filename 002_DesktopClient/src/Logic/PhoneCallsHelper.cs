@@ -96,10 +96,10 @@ namespace DesktopClient.Logic
                         try
                         {
                             var statusInfo = client.DownloadString(url);
-                            // With quiet set, an unparsable body is expected to yield the default
-                            // object, whose null status matches no case and leads straight to the
-                            // normal pause.
-                            var statusData = App.Serialization.Deserialize<PhoneCallStatusData>(statusInfo, new PhoneCallStatusData(), quiet: true);
+                            // The reply is JSON. An unparsable body yields the default object,
+                            // whose null status matches no case and leads straight to the normal
+                            // pause.
+                            var statusData = App.Serialization.Deserialize<PhoneCallStatusData>(statusInfo, new PhoneCallStatusData(), json: true);
 
                             switch (statusData.Status)
                             {

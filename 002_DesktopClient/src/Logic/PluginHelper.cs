@@ -69,7 +69,7 @@ namespace DesktopClient.Logic
       var result = new List<PluginInfo>();
       try {
         var path = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-        path = Path.Combine(path, "TalneDor\\Macros");
+        path = Path.Combine(path, App.WhiteLabel.Executable, "Macros");
         if (Directory.Exists(path)) {
           foreach (var filePath in Directory.EnumerateFiles(path, "*.auto").OrderBy(c=>c)) {
             try {
@@ -196,7 +196,7 @@ namespace DesktopClient.Logic
       try
       {
         var path = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-        path = Path.Combine(path, "TalneDor\\Macros");
+        path = Path.Combine(path, App.WhiteLabel.Executable, "Macros");
         path = GetPluginFilePath(path, plugin.Name);
         File.Delete(path);
       }

@@ -13,7 +13,7 @@ using Coversant.SoapBox.Base;
 using Coversant.SoapBox.Core;
 using Coversant.SoapBox.Core.IQ;
 using DesktopClient.Model;
-using DesktopClient.Model.App;
+using static DesktopClient.Model.App;
 using DesktopClient.Views.Dialogs;
 using DesktopClient.XMPP.IQs;
 
@@ -245,7 +245,7 @@ namespace DesktopClient.Logic
 
 						ids.Add(id);
 
-						var tags = (el.Attributes["category"].Value ?? "").Split(',');
+						var tags = el.GetAttribute("category").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 						int? useCount = null;
 
 						if (el.HasAttribute("usagecounter"))

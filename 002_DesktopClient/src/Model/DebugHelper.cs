@@ -12,25 +12,14 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using DesktopClient.ChatStorage;
-using DesktopClient.Commands;
-using DesktopClient.Common;
-using DesktopClient.Config;
-using DesktopClient.Features;
-using DesktopClient.Layout;
 using DesktopClient.Logic;
-using DesktopClient.MainMenu;
 using DesktopClient.Properties;
 using DesktopClient.RemoteDiagnostics;
-using DesktopClient.Settings;
-using DesktopClient.ThirdParty;
 using DesktopClient.View;
 using DesktopClient.Views;
 using DesktopClient.Views.Controls;
 using DesktopClient.Views.Controls.ChatTab;
-using DesktopClient.Views.Controls.VisitorList;
 using DesktopClient.Views.Dialogs;
-using DesktopClient.Views.Pages;
 using Gibraltar.Agent;
 using RemoteDiagnostics.Types;
 using Application = System.Windows.Application;
@@ -270,7 +259,7 @@ namespace DesktopClient.Model
 
             // On visitor list views, the quick search flag toggles. Rows in all three header
             // groups are shown only when it turns on, and turning it off leaves them as they are.
-            if (App.UI.ActiveView.Type == TabItemContainer.Types.OnlineVisitorList
+            if (App.UI.ActiveView.Type == TabItemContainer.Types.VisitorList
                 || App.UI.ActiveView.Type == TabItemContainer.Types.OfflineVisitorList)
             {
                 VisitorListQuickSearch = !VisitorListQuickSearch;
@@ -883,11 +872,11 @@ namespace DesktopClient.Model
         private void ReconnectRemoteDiagnostics()
         {
             // Remote diagnostics are initialized before the connection state is read, and each
-            // call flips the connection. Settings are saved in both branches.
+            // call flips the connection. The choice is saved, so the next start restores it.
             App.InitializeRemoteDiagnostics();
             if (!RemoteDiagnosticsHelper.Connection.IsConnected)
             {
-                App.Settings.ConnectToRemoteDiagnostic = false;
+                App.Settings.ConnectToRemoteDiagnostic = true;
                 RemoteDiagnosticsHelper.Connection.Connect();
             }
             else

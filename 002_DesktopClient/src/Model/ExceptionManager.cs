@@ -25,7 +25,7 @@ namespace DesktopClient.Model
 
         public static void LogException(Exception e, string category, string message = null)
         {
-            Log.Error(e, TryGetErrorXml(e), category, message ?? TryGetExceptionMessage(e));
+            Log.ErrorDetail(e, TryGetErrorXml(e), category, message ?? TryGetExceptionMessage(e));
         }
 
         public static string TryGetErrorXml(Exception e)
@@ -112,7 +112,7 @@ namespace DesktopClient.Model
             }
             else
             {
-                Log.Error(e.ExceptionObject as Exception, TryGetErrorXml(e.ExceptionObject as Exception), "Unhandled.AppDomain",
+                Log.ErrorDetail(e.ExceptionObject as Exception, TryGetErrorXml(e.ExceptionObject as Exception), "Unhandled.AppDomain",
                           TryGetExceptionMessage(e.ExceptionObject),
                           "Type: {0}, IsTerminating: {1}", e.ExceptionObject == null ? "Unknown" : e.ExceptionObject.GetType().ToString(),
                           e.IsTerminating);
@@ -180,12 +180,12 @@ namespace DesktopClient.Model
 
         #region Logging delegate
 
-        public static void Error(Exception exception, string category, string caption, string description, params object[] args)
+        public static void Error(Exception exception, string category, string caption = null, string description = null, params object[] args)
         {
             Log.Error(exception, category, caption, description, args);
         }
 
-        public static void Error(string category, string caption, string description, params object[] args)
+        public static void Error(string category, string caption, string description = null, params object[] args)
         {
             Log.Error(category, caption, description, args);
             // Only this overload, without an exception argument, also reports to App.Debug.

@@ -1,4 +1,4 @@
-using DesktopClient.Network.DesktopCommandNotification;
+using static DesktopClient.Network.DesktopCommandNotification;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 

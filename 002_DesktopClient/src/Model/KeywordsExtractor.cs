@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using DesktopClient.Entities.TalneDor.Types;
+using System.Web;
 
 namespace DesktopClient.Model
 {

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Windows;
 using DesktopClient.Network;
 using DesktopClient.Network.Notifications;
-using DesktopClient.Views.Controls.Info;
 using DesktopClient.XMPP.Messages;
-using Resources;
 
 namespace DesktopClient.Model
 {

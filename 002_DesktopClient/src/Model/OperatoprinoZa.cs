@@ -10,7 +10,6 @@ using DesktopClient.Model.Companies;
 using DesktopClient.Network;
 
 using TextMessage = DesktopClient.Network.TextMessage;
-using Log = global::Log;
 
 namespace DesktopClient.Model
 {
@@ -84,7 +83,7 @@ namespace DesktopClient.Model
             // The login becomes an address on the service's XMPP domain.
             Network.TextMessage xmppTextMessage = new TextMessage
             {
-                To = string.Format("{0}@xmpp.chatservice.example", operatorName),
+                To = string.Format("{0}@{1}", operatorName, App.Connection.XMPPDomain),
                 Message = text,
                 TimeStamp = DateTime.Now
             };

@@ -9,35 +9,6 @@ using Window = System.Windows.Window;
 namespace DesktopClient.Model
 {
     /// <summary>
-    /// Operator's status
-    /// </summary>
-    public enum OnlineState
-    {
-        /// <summary>
-        /// Offline
-        /// </summary>
-        Offline,
-
-        /// <summary>
-        /// Away
-        /// </summary>
-        Away,
-
-        /// <summary>
-        /// Online
-        /// </summary>
-        Online,
-
-        /// <summary>
-        /// Do not disturb, Busy
-        /// </summary>
-        /// 
-        // ReSharper disable InconsistentNaming
-        Dnd
-        // ReSharper restore InconsistentNaming
-    }
-
-    /// <summary>
     /// Chat operator model
     /// </summary>
     public class Operator : INotifyPropertyChanged
@@ -225,7 +196,7 @@ namespace DesktopClient.Model
         /// <summary>
         /// Current departments in whom operator works.
         /// </summary>
-        public List<int> DepartmentIds { get; set; }
+        public List<int> DepartmentIds { get; set; } = new List<int>();
 
         /// <summary>
         /// Default operator model

@@ -28,8 +28,8 @@ namespace DesktopClient.Model
         }
 
         /// <summary>
-        /// Makes a hub on first access for a visitor. The check happens outside the lock, so two
-        /// threads may both create a hub and the later write wins.
+        /// Makes a hub on first access for a known visitor. The check happens outside the lock, so
+        /// two threads may both create a hub and the later write wins.
         /// </summary>
         public VisitorSupervisingHub this[string visitorId]
         {
@@ -37,9 +37,11 @@ namespace DesktopClient.Model
             {
                 if (!_hubs.ContainsKey(visitorId))
                 {
-                    // Create returns the shared default hub when the visitor is not known, and
-                    // that hub is then stored under this id.
+                    // Create returns the shared default hub when the visitor is not known yet;
+                    // that hub is not stored, so the visitor gets its own hub once it is known.
                     var hub = VisitorSupervisingHub.Create(visitorId);
+                    if (hub == VisitorSupervisingHub.Default)
+                        return hub;
                     lock (_hubs)
                     {
                         _hubs[visitorId] = hub;
@@ -209,7 +211,7 @@ namespace DesktopClient.Model
         /// Shared hub for unknown visitors, built with Visitor.Empty; the receive methods do
         /// nothing on it.
         /// </summary>
-        private static readonly VisitorSupervisingHub Default;
+        internal static readonly VisitorSupervisingHub Default;
 
         static VisitorSupervisingHub()
         {

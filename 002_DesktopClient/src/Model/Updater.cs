@@ -7,11 +7,9 @@ using System.Net;
 using System.Windows;
 using System.Windows.Threading;
 using System.Xml.Linq;
-using CommonPart.Util;
 using DesktopClient.Logic;
 using DesktopClient.View;
 using DesktopClient.XMPP;
-using TalneDor.Desktop.GINGER;
 
 namespace DesktopClient.Model
 {
@@ -110,7 +108,7 @@ namespace DesktopClient.Model
 		{
 			if (App.Settings.UpdateDownloaded && File.Exists(App.Settings.UpdateFile))
 			{
-				Log.Warning("Update found and already downloaded: {0}", url);
+				Log.Warning("Updater", String.Format("Update found and already downloaded: {0}", url));
 				return;
 			}
 			
@@ -136,6 +134,7 @@ namespace DesktopClient.Model
 				{
 					ExceptionManager.Show (args.Error, true);
 					Application.Current.Shutdown ();
+					return;
 				}
 
 				Log.Warning("Updater", "Updater download complete");

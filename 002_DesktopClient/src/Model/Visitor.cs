@@ -19,10 +19,10 @@ using DesktopClient.Network;
 using DesktopClient.Network.Notifications;
 using DesktopClient.View;
 using DesktopClient.ViewModel.Converters;
-using DesktopClient.ViewModel.Services;
 using DesktopClient.Views.Controls;
 using DesktopClient.Views.Controls.ChatParts;
 using DesktopClient.XMPP.IQs;
+using VisitorsTab = DesktopClient.Views.Controls.VisitorsTab;
 
 
 namespace DesktopClient.Model
@@ -709,9 +709,8 @@ namespace DesktopClient.Model
         {
             get
             {
-                // Once _osWithIcon has a value, this getter returns Empty. Later reads rely on the
-                // static cache being hit first, so the instance field only marks the first lookup.
-                if (_osWithIcon.HasValue || String.IsNullOrEmpty(Os))
+                // The instance field only marks the first lookup; later reads hit the static cache.
+                if (String.IsNullOrEmpty(Os))
                     return TextWithIcon.Empty;
                 TextWithIcon result;
                 // The icon is cached per OS string across all visitors, so each distinct string is
@@ -743,7 +742,7 @@ namespace DesktopClient.Model
         {
             get
             {
-                if (_browser.HasValue || String.IsNullOrEmpty(BrowserName))
+                if (String.IsNullOrEmpty(BrowserName))
                     return TextWithIcon.Empty;
                 TextWithIcon result;
                 // The icon is cached per browser name across all visitors, like the OS cache.
@@ -940,7 +939,7 @@ namespace DesktopClient.Model
             // text, which DisplayName compares against.
             get
             {
-                var result = App.Language == Globals.Languages.Ru ? City_ru : City_en;
+                var result = App.Language == SupportedLanguages.ru ? City_ru : City_en;
                 if (String.IsNullOrEmpty(result))
                     return GetString.Get("undefined");
                 return result;
@@ -958,7 +957,7 @@ namespace DesktopClient.Model
         {
             get
             {
-                return App.Language == Globals.Languages.Ru ? Country_ru : Country_en;
+                return App.Language == SupportedLanguages.ru ? Country_ru : Country_en;
             }
             // The setter is empty; values come from Country_ru and Country_en.
             set

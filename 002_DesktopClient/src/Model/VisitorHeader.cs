@@ -1,5 +1,3 @@
-using DesktopClient.Network.CommandNotification.CommandContainers;
-using DesktopClient.Network.DesktopCommandNotification.ContainerData;
 using DesktopClient.Properties;
 using DesktopClient.View;
 using DesktopClient.ViewModel;

@@ -2,7 +2,6 @@ using System.Data.SQLite;
 using DesktopClient.Logic;
 using DesktopClient.Model;
 using DesktopClient.XMPP;
-using Gibraltar.Data;
 
 namespace DesktopClient.Network
 {

@@ -108,7 +108,7 @@ namespace DesktopClient.Network {
 						PreviousHeaderTypeToken = PreviousMessage.HeaderTypeToken;
 					}
 					if (From == PreviousMessage.From
-						&& (PreviousMessage.HeaderType == NotifycationHeaderType.FullUnPainted || PreviousMessage.HeaderType == NotifycationHeaderType.ShortPainted))
+						&& (PreviousMessage.HeaderType == NotifycationHeaderType.FullPainted || PreviousMessage.HeaderType == NotifycationHeaderType.ShortPainted))
 						type = NotifycationHeaderType.ShortPainted;
 				}
 			} else {

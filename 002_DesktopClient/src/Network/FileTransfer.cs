@@ -203,11 +203,11 @@ namespace DesktopClient.Network
         private WebClient _web;
         /// <summary>
         /// Starts an asynchronous download. Without force it does nothing for files that are
-        /// loaded, loading, outgoing or have already failed.
+        /// loaded, loading, outgoing (unless a supervisor watches the chat) or have already failed.
         /// </summary>
-        public void Load(bool force = false)
+        public void Load(bool force = false, bool supervising = false)
         {
-            if (!force && (IsLoaded || IsLoading || !IsIncoming || HasDownloadError)) return;
+            if (!force && (IsLoaded || IsLoading || (!IsIncoming && !supervising) || HasDownloadError)) return;
             // Set before starting so that a second call returns early.
             IsLoading = true;
             AssignPath();
@@ -331,12 +331,12 @@ namespace DesktopClient.Network
                     switch (result)
                     {
                         case OpenFileResults.OpenFile:
-                            App.Miscalenious.Async(() => Process.Start(path), tag: "FileTransfer.OpenFile");
+                            App.Miscalenious.Async(() => Process.Start(path), name: "FileTransfer.OpenFile");
                             break;
                         case OpenFileResults.OpenFolder:
                             // /select opens the containing folder with the file highlighted. The
                             // quotes keep paths with spaces intact.
-                            App.Miscalenious.Async(() => Process.Start("explorer.exe", String.Format("/select,\"{0}\"", path)), tag: "FileTransfer.OpenFolder");
+                            App.Miscalenious.Async(() => Process.Start("explorer.exe", String.Format("/select,\"{0}\"", path)), name: "FileTransfer.OpenFolder");
                             break;
                     }
                 });
@@ -391,11 +391,11 @@ namespace DesktopClient.Network
                 }
                 if (_word.Contains(ext))
                 {
-                    return "Äîêóìåíò Word";
+                    return "Документ Word";
                 }
                 if (_archive.Contains(ext))
                 {
-                    return "Àðõèâ";
+                    return "Архив";
                 }
                 if (_text.Contains(ext))
                 {
@@ -405,10 +405,10 @@ namespace DesktopClient.Network
                         return DownloadError;
 
                     if (IsLoading)
-                        return "Çàãðóçêà...";
+                        return "Загрузка...";
 
                     if (!IsLoaded)
-                        return "Íàæìèòå äëÿ ñêà÷èâàíèÿ ôàéëà";
+                        return "Нажмите для скачивания файла";
 
                     if (File.Exists(this._localPath))
                     {
@@ -419,7 +419,7 @@ namespace DesktopClient.Network
                 }
                 if (_pdf.Contains(ext))
                 {
-                    return "Äîêóìåíò Pdf";
+                    return "Документ Pdf";
                 }
 
                 return null;

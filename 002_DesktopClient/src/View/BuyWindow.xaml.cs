@@ -9,10 +9,7 @@ namespace DesktopClient.View
     using DesktopClient.Controls;
     using DesktopClient.Logic;
     using DesktopClient.Model;
-    using DesktopClient.Model.App;
-    using DesktopClient.Model.Data;
-    using DesktopClient.Model.Protocols.Ccs;
-    using global::Log;
+    using static DesktopClient.Model.App;
 
     /// <summary>
     /// Логика взаимодействия для BuyWindow.xaml
@@ -70,7 +67,7 @@ namespace DesktopClient.View
                 return;
 
             // All panels start collapsed so that at most the one chosen below becomes visible;
-            // Undefined, Evaluation and Limited leave all hidden.
+            // Undefined and Limited leave all hidden.
             foreach (var p in container.Children.OfType<UIElement>())
             {
                 p.Visibility = Visibility.Collapsed;
@@ -87,8 +84,6 @@ namespace DesktopClient.View
             switch (App.Provider.CurrentSession.EvaluationType)
             {
                 case EvaluationType.Undefined:
-                case EvaluationType.Evaluation:
-
                 case EvaluationType.Limited:
                     break;
                 case EvaluationType.Trial:

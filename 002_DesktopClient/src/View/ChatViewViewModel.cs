@@ -112,12 +112,14 @@ namespace DesktopClient.View
 			InitializeHotkeys();
 		}
 
+		private Action<string> _quickResponseHotkey;
+
 		private void InitializeHotkeys()
 		{
 			// Both hotkeys are global, so each callback first checks that this tab is visible and
 			// shows the current visitor; otherwise every open chat would react.
 			App.Hotkeys.RegisterActionCallback(HotkeyAction.RedirectToOperator, RedirectToOperator, () => Visitor.CanBeRedirected);
-			App.Hotkeys.RegisterActionCallback(HotkeyAction.QuickResponse, param =>
+			App.Hotkeys.RegisterActionCallback(HotkeyAction.QuickResponse, _quickResponseHotkey = param =>
 			{
 				if (!View.IsVisible)
 				{
@@ -371,7 +373,7 @@ namespace DesktopClient.View
 		public void Dispose()
 		{
 			App.Hotkeys.UnregisterActionCallback(HotkeyAction.RedirectToOperator, RedirectToOperator);
-			App.Hotkeys.UnregisterActionCallback(HotkeyAction.QuickResponse, RedirectToOperator);
+			App.Hotkeys.UnregisterActionCallback(HotkeyAction.QuickResponse, _quickResponseHotkey);
 
 			if (Visitor != null)
 			{
@@ -701,7 +703,7 @@ namespace DesktopClient.View
 
 		private void FileTransfer()
 		{
-			var dialog = new OpenFileDialog();
+			var dialog = new Microsoft.Win32.OpenFileDialog();
 			
 			if (dialog.ShowDialog() != true)
 			{

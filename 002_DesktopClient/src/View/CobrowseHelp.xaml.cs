@@ -1,8 +1,7 @@
 using System.Windows;
 using DesktopClient.Controls;
 using DesktopClient.Model;
-using DesktopClient.Model.App;
-using DesktopClient.Model.Data;
+using static DesktopClient.Model.App;
 
 namespace DesktopClient.View
 {

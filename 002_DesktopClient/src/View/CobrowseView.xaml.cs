@@ -594,17 +594,4 @@ namespace DesktopClient.View
             zoom_Changed();
         }
     }
-
-    public sealed class CobrowseLogItem
-    {
-        public string Text { get; set; }
-        public CobrowseLogType Type { get; set; }
-    }
-
-    public enum CobrowseLogType
-    {
-        ScriptMessage,
-        ScriptError,
-        DesktopMessage
-    }
 }

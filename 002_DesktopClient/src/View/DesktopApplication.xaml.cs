@@ -56,11 +56,12 @@ namespace DesktopClient.View
                 App.ValidateSettings();
                 // A stored version that differs from the running assembly means settings from a
                 // previous install may exist, so they are carried over and the version is stamped
-                // once.
+                // once. NeedsUpgrade is cleared too, so the block below does not copy them again.
                 if (App.Settings.Version != System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString())
                 {
                     App.Settings.Upgrade();
                     App.Settings.Version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
+                    App.Settings.NeedsUpgrade = false;
                     App.Settings.Save();
                 }
                 App.PerformanceAdjuster.Adjust();
@@ -130,6 +131,7 @@ namespace DesktopClient.View
 
 				Visitor.Initialize();
 				App.BusinessLog.Initialize();
+				App.Hotkeys.Load();
 
 				App.Visitors.LocalCache.List.Start();
 
@@ -347,7 +349,7 @@ namespace DesktopClient.View
                                                 // needs it set again. The call above covers only the
                                                 // calling thread.
                                                 if (App.Settings.Language.Length > 0) Thread.CurrentThread.CurrentUICulture = GetString.Culture = new CultureInfo(App.Settings.Language);
-                                                LoginWindow.Show(loggedClosed: logged =>
+                                                LoginWindow.Show(callback: logged =>
                                                 {
                                                     Status = "[DesktopApplication] Logged with " + logged;
                                                     if (!logged)
@@ -361,7 +363,7 @@ namespace DesktopClient.View
                                                     // dispatcher, because it belongs to the UI thread.
                                                     App.UI.MainWindowInitialized.WaitOne();
                                                     DispatcheprinoZa.Dispatch(ShowMainWindow);
-                                                }, authorizedOpened: LoadMainWindow, loginPageLoaded: CloseSplashScreen);
+                                                }, activated: LoadMainWindow, onShown: CloseSplashScreen);
                                             }
                                             catch (Exception ex)
                                             {
@@ -405,7 +407,7 @@ namespace DesktopClient.View
             App.Miscalenious.DoOnce(() =>
                 {
                     Log.Information("DesktopApplication", "Loading main window");
-                    Updater.CheckUpdateEveryPeriod(TimeSpan.FromHours(6), instant: true);
+                    Updater.CheckUpdateEveryPeriod(TimeSpan.FromHours(6), immediateCheck: true);
                     // SystemIdle priority defers building the main window until the UI thread has
                     // no other work pending.
                     App.Miscalenious.DoOnUIThreadAsync(DesktopClient.View.MainWindow.Create, System.Windows.Threading.DispatcherPriority.SystemIdle);

@@ -6,7 +6,7 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows;
-using DesktopClient.Model.App;
+using static DesktopClient.Model.App;
 
 namespace DesktopClient.View
 {

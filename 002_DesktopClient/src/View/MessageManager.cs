@@ -88,7 +88,10 @@ namespace DesktopClient.View
                 notifications.Remove(correction);
             }
             if (!notifications.Any())
+            {
+                ManageCorrections();
                 return;
+            }
 
             // A lone incoming typing notice updates the existing one in place instead of being
             // merged, so the view shows at most one incoming typing entry.
@@ -142,9 +145,9 @@ namespace DesktopClient.View
         {
             foreach (var correction in _pendingCorrections.ToList())
             {
-                // A correction stays pending until a TextMessage with the same MessageId appears;
-                // only the first match is changed.
-                var originalMessage = Notifications.OfType<TextMessage>().FirstOrDefault(c => c.MessageId == correction.MessageId);
+                // A correction stays pending until the TextMessage whose MessageId it corrects
+                // appears; only the first match is changed.
+                var originalMessage = Notifications.OfType<TextMessage>().FirstOrDefault(c => c.MessageId == correction.CorrectionOf);
                 if (originalMessage != null)
                 {
                     _pendingCorrections.Remove(correction);

@@ -9,7 +9,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using DesktopClient.Controls;
 using DesktopClient.Model;
-using DesktopClient.Localization;
 using DesktopClient.Properties;
 
 #endregion

@@ -220,7 +220,7 @@ namespace DesktopClient.View
         private void UpdateOfflineHeader()
         {
             var count = DesktopClient.Model.App.Visitors.LocalCache.List.View.Count;
-            var text = string.Format("{0} ({1} - ", GetString.Get("txt_OfflineVisitors"), count);
+            var text = string.Format("{0} ({1})", GetString.Get("txt_OfflineVisitors"), count);
             Header.Value = text;
         }
 

@@ -2,7 +2,6 @@ using System. ComponentModel;
 using System.Windows;
 using System.Windows.Media;
 
-using DesktopClient.Helpers;
 
 
 namespace DesktopClient.View

@@ -81,6 +81,16 @@ namespace DesktopClient.View
             _viewmodel.GotoPreviousChat();
         }
 
+        public void OpenClosedChat()
+        {
+            _viewmodel.OpenClosedChat();
+        }
+
+        public void ShowCallIcon(Visitor visitor)
+        {
+            _viewmodel.ShowCallIcon(visitor);
+        }
+
         private void FilterVisitorTabs(object sender, FilterEventArgs e)
         {
             // Keeps only chat tabs in the filtered view.

@@ -11,7 +11,6 @@ namespace DesktopClient.View
     using System.Windows.Threading;
     using DesktopClient.Classes;
     using DesktopClient.Controls;
-    using DesktopClient.Localization;
     using DesktopClient.Logic;
     using DesktopClient.Model;
 

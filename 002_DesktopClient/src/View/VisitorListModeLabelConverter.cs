@@ -1,5 +1,4 @@
 using DesktopClient.ViewModel.Visitors;
-using HelpDeskLabels;
 
 namespace DesktopClient.View
 {

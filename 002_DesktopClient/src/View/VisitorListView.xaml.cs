@@ -243,6 +243,10 @@ namespace DesktopClient.View
                                 // _useFilter and refreshes the list.
                                 txtFilter.Text = "";
                             }
+                            else
+                            {
+                                txtFilter.Focus();
+                            }
                         });
                     }
                 };
@@ -377,7 +381,7 @@ namespace DesktopClient.View
 
         private void VisitorTemplateChanged(object sender, RoutedEventArgs e)
         {
-            App.Router.VisitorListMode = list.IsTemplateDetailed ? VisitorTemplates.Detailed : VisitorTemplates.Compact;
+            App.Router.VisitorListMode = list.IsTemplateDetailed ? VisitorTemplates.Detailed : VisitorTemplates.Short;
             UpdateFiltersImmidiately();
         }
 
@@ -413,17 +417,14 @@ namespace DesktopClient.View
             {
                 list.SelectedIndex = 0;
             }
+            else if (list.SelectedIndex > 0)
+            {
+                list.SelectedIndex--;
+            }
             else
             {
-                try
-                {
-                    list.SelectedIndex--;
-                }
-                catch (IndexOutOfRangeException)
-                {
-                    // Wrap around to the last item
-                    list.SelectedIndex = list.Items.Count - 1;
-                }
+                // Wrap around to the last item
+                list.SelectedIndex = list.Items.Count - 1;
             }
             list.ScrollIntoView(list.SelectedItem);
         }
@@ -435,17 +436,14 @@ namespace DesktopClient.View
             {
                 list.SelectedIndex = 0;
             }
+            else if (list.SelectedIndex < list.Items.Count - 1)
+            {
+                list.SelectedIndex++;
+            }
             else
             {
-                try
-                {
-                    list.SelectedIndex++;
-                }
-                catch (IndexOutOfRangeException)
-                {
-                    // Wrap around to the first item
-                    list.SelectedIndex = 0;
-                }
+                // Wrap around to the first item
+                list.SelectedIndex = 0;
             }
             list.ScrollIntoView(list.SelectedItem);
         }

@@ -1,6 +1,5 @@
 using System;
 using DesktopClient.Model;
-using HelpDeskLabels;
 
 // ReSharper disable CheckNamespace
 

@@ -48,7 +48,7 @@ namespace DesktopClient.View
                 // ends while it is open.
                 App.Settings.OpenLogWindow = true;
                 App.Settings.Save();
-                window.Show();
+                ((Window)window).Show();
             });
         }
 

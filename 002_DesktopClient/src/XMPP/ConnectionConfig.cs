@@ -5,10 +5,8 @@ using System.Net.Sockets;
 using System.Runtime.Serialization;
 using System.Text;
 using System.Threading;
-using Common.Model;
 using DesktopClient.Model;
-using DesktopClient.Model.App;
-using DesktopClient.ViewModels.Chat;
+using static DesktopClient.Model.App;
 
 namespace DesktopClient.XMPP
 {
@@ -156,7 +154,7 @@ namespace DesktopClient.XMPP
             }
             catch (Exception ex)
             {
-                ex.Error("ConnectionHelper", "Error while looking for available connection config");
+                ExceptionManager.Error(ex, "ConnectionHelper", "Error while looking for available connection config");
                 return Default;
             }
         }

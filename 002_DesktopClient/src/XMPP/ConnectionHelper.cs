@@ -50,8 +50,8 @@ namespace DesktopClient.XMPP
         public event EventHandler<EventArgs<AbstractMessagePacket>> MessageReceived;
         public event EventHandler<EventArgs<IQPacket>> IQReceived;
         public event EventHandler<EventArgs<MessageErrorPacket>> ErrorMessageReceived;
-        private OnlineState _state;
-        private OnlineState _reloginState;
+        private OnlineState _state = OnlineState.Offline;
+        private OnlineState _reloginState = OnlineState.Offline;
 
         public event EmptyEventHandler Connected;
         public event EmptyEventHandler Disconnected;
@@ -169,6 +169,7 @@ namespace DesktopClient.XMPP
 
             SendPresenceEveryPeriod(TimeSpan.FromMinutes(2));
             MakeInitEveryPeriod(TimeSpan.FromHours(1)); 
+            App.Router.Initialize();
         }
 
         void MakeInitEveryPeriod(TimeSpan period)
@@ -181,7 +182,7 @@ namespace DesktopClient.XMPP
 
                     try
                     {
-                        App.Provider.InitializeSession((s, success) => OnInitialized(s, success, true));
+                        App.Provider.InitializeSession((s, success) => OnInitialized(s, success, false));
                     }
                     catch (TimeoutException ex)
                     {
@@ -422,6 +423,7 @@ namespace DesktopClient.XMPP
             if (!manual)
                 return;
             App.Banners.LaunchProcessWhenLoggedIn();
+            if (session.RcEnabled) PhoneCallsHelper.Instance.StartMonitoring();
         }
 
         void UpdateUrls(Network.Session session)

@@ -244,13 +244,16 @@ namespace DesktopClient.XMPP {
                             // labels not yet cached are added. The colour index is the current tag
                             // count, so with 2 existing tags the next new label gets (myColor)2.
                             var visitorTags = (query.GetTag("visitorTags") ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-                            foreach (var label in visitorTags) {
-                                if (!App.Visitors.VisitorTagsCache.ContainsKey(label)) {
-                                    var tag = new VisitorTag { Label = label, MarkColor = (myColor)App.Visitors.VisitorTags.Count };
-                                    App.Visitors.VisitorTags.Add(tag);
-                                    App.Visitors.VisitorTagsCache[label] = tag;
+                            // The tag list is bound by the chat views, so it changes on the UI thread.
+                            App.Miscalenious.DoOnUIThread(() => {
+                                foreach (var label in visitorTags) {
+                                    if (!App.Visitors.VisitorTagsCache.ContainsKey(label)) {
+                                        var tag = new VisitorTag { Label = label, MarkColor = (myColor)App.Visitors.VisitorTags.Count };
+                                        App.Visitors.VisitorTags.Add(tag);
+                                        App.Visitors.VisitorTagsCache[label] = tag;
+                                    }
                                 }
-                            }
+                            });
 
                             var licenses = query["licenses"];
                             if (licenses != null) {
@@ -676,7 +679,7 @@ namespace DesktopClient.XMPP {
         #region Эксперементальное место
         /// <summary>
         /// Synchronous call. The visitor JID is built as id@XMPPDomain. Returns an empty string
-        /// when disconnected or when no answer arrives.
+        /// when disconnected or when no result reply arrives.
         /// </summary>
         public string GetVisitorMeta(string visitorId) {
             if (!App.Connection.IsConnected) return string.Empty;
@@ -686,7 +689,7 @@ namespace DesktopClient.XMPP {
             };
 
             Packet answer = App.Connection.Send(request);
-            if (answer != null) {
+            if (answer is IQResultResponse) {
                 return answer.Payload.InnerText;
             }
             return string.Empty;

@@ -3,9 +3,7 @@ using System.Windows.Input;
 
 using DesktopClient.Logic;
 using DesktopClient.Model;
-using DesktopClient.Model.Settings;
 
-using EventArgs = DesktopClient.Model.EventArgs;
 
 namespace DesktopClient.Controls.PopupMenu
 {

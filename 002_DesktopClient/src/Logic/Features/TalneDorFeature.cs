@@ -1,4 +1,5 @@
 using System.ComponentModel.Composition;
+using DesktopClient.Model;
 
 namespace DesktopClient.Logic.Features
 {
@@ -8,5 +9,17 @@ namespace DesktopClient.Logic.Features
     [Export(typeof(BaseFeature))]
     public class TalneDorFeature : BaseFeature
     {
+        /// <summary>
+        /// GoOnline announces "chat" only while this feature is on, and the first announcement
+        /// of a login goes out before the licence is known. So when the licence switches the
+        /// feature while the operator is online, the presence is announced again.
+        /// </summary>
+        protected override void IsEnabledChanged()
+        {
+            if (App.Connection.IsConnected && App.Connection.State == OnlineState.Online)
+            {
+                App.Connection.GoOnline();
+            }
+        }
     }
 }

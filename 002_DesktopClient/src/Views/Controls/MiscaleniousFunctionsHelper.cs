@@ -197,15 +197,15 @@ namespace DesktopClient.Views.Controls
         public Task Async(
             Action action, 
             Action onError = null, 
-            int waitInMiliseconds = 0, 
-            string threadName = null)
+            int delay = 0, 
+            string name = null)
         {
             // With no name given, the thread is named after the direct caller (frame 1). For
             // example, a call from DoOnceAsync gives
             // "[Async]MiscaleniousFunctionsHelper.DoOnceAsync".
-            if (threadName == null)
+            if (name == null)
             {
-                threadName = "[Async]";
+                name = "[Async]";
                 try
                 {
                     var stackTrace = new StackTrace();
@@ -213,7 +213,7 @@ namespace DesktopClient.Views.Controls
                     {
                         var parentFrame = stackTrace.GetFrame(1);
                         var parentMethod = parentFrame.GetMethod();
-                        threadName = threadName + parentMethod.ReflectedType.Name + '.' + parentMethod.Name;
+                        name = name + parentMethod.ReflectedType.Name + '.' + parentMethod.Name;
                     }
                 }
                 catch (Exception ex)
@@ -225,7 +225,7 @@ namespace DesktopClient.Views.Controls
             Action actionFinal =
                 () =>
                     {
-                        Thread.CurrentThread.Name = threadName;
+                        Thread.CurrentThread.Name = name;
                         Thread.CurrentThread.IsBackground = true;
 
                         try
@@ -238,7 +238,7 @@ namespace DesktopClient.Views.Controls
                             
                             // The optional delay runs on the worker thread after registration, so
                             // a sleeping worker also shows up in reports.
-                            if (waitInMiliseconds > 0) Thread.Sleep(waitInMiliseconds);
+                            if (delay > 0) Thread.Sleep(delay);
 
                             action();
                         }
@@ -262,8 +262,9 @@ namespace DesktopClient.Views.Controls
                     };
 
             // Exceptions are handled inside actionFinal, so the returned task completes normally
-            // even when the action failed.
-            return Task.Factory.StartNew(actionFinal);
+            // even when the action failed. LongRunning gives each action a thread of its own: a
+            // thread's name can be set only once, so a reused pool thread would throw above.
+            return Task.Factory.StartNew(actionFinal, TaskCreationOptions.LongRunning);
         }
 
         public string EscapeXml(string xml)

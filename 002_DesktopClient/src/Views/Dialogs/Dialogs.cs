@@ -2,10 +2,8 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using System.Runtime.Serialization;
 using Coversant.SoapBox;
-using DesktopClient.Model.App;
-using DesktopClient.Model.Data;
+using static DesktopClient.Model.App;
 using DesktopClient.Properties;
-using TalneDor5.Data;
 
 namespace DesktopClient.Views.Dialogs
 {

@@ -51,6 +51,27 @@ namespace DesktopClient.Views.Dialogs
             InitializeComponent();
         }
 
+        /// <summary>
+        /// The new response carries the placeholder label, so its editor opens for editing and an
+        /// untouched one is dropped on commit.
+        /// </summary>
+        private void NewResponse(object sender, RoutedEventArgs e)
+        {
+            App.QuickResponses.CreateQuickResponse(GetString.Get("txt_quick_response_new_label"));
+        }
+
+        private void NewTag(object sender, RoutedEventArgs e)
+        {
+            App.QuickResponses.CreateTag(GetString.Get("txt_quick_response_new_tag_label"), false);
+        }
+
+        /// <summary>
+        /// The import page's Back and Import return to the list of responses.
+        /// </summary>
+        private void ImportClosed()
+        {
+            tabs.SelectedIndex = 0;
+        }
 
     }
 }

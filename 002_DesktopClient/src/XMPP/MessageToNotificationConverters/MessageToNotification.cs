@@ -186,7 +186,7 @@ namespace DesktopClient.XMPP.MessageToNotificationConverters
                                 {
                                     nf = new CorrectionMessage()
                                     {
-                                        MessageId = message.ReplaceMessage,
+                                        CorrectionOf = message.ReplaceMessage,
                                         Message = message.Body
                                     };
                                     break;

@@ -136,9 +136,9 @@ namespace DesktopClient.XMPP.Messages
                 // A missing or malformed mid gets a fresh Guid, so every parsed message has an id.
                 Mid = Guid.TryParse(body.GetAttribute("mid"), out var g) ? g : Guid.NewGuid();
 
-                // Time is parsed with the current culture; without a parsable value the local
-                // receive time is used.
-                TimeStamp = DateTime.TryParse(message.GetAttribute("time"), out var dt) ? dt : DateTime.Now;
+                // Time is parsed with the invariant culture it is written with; without a parsable
+                // value the local receive time is used.
+                TimeStamp = DateTime.TryParse(message.GetAttribute("time"), CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt) ? dt : DateTime.Now;
                 // Dashes are removed before the enum lookup, e.g. "desktop-command" becomes
                 // "desktopcommand" and matches DesktopCommand case-insensitively.
                 var content = message.GetAttribute("content").Replace("-", "");
@@ -181,7 +181,7 @@ namespace DesktopClient.XMPP.Messages
                             {
                                 Id = invitationGuid,
                                 Text = city.InnerText,
-                                Time = double.Parse(city.GetAttribute("time"))
+                                Time = double.Parse(city.GetAttribute("time"), CultureInfo.InvariantCulture)
                             };
                             // Only the exact lowercase "true" or "false" set Accepted; any other
                             // value leaves it null.

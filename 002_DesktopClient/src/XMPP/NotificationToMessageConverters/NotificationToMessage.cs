@@ -52,7 +52,7 @@ namespace DesktopClient.XMPP.NotificationToMessageConverters
         {
             message.NotificationType = string.IsNullOrEmpty(notification.ContentType)
                 ? RhMessageType.Normal
-                : RhMessageType.PlainText;
+                : RhMessageType.Custom;
             message.Content = notification.ContentType;
             message.Body = notification.Message;
             message.ReplaceMessage = notification.CorrectionOf;
@@ -131,7 +131,7 @@ namespace DesktopClient.XMPP.NotificationToMessageConverters
         private RhMessage Create(RhMessage message, Redirect notification)
         {
             message.NotificationType = RhMessageType.Normal;
-            if (notification.Status == RedirectStatus.Initialize)
+            if (notification.Status == RedirectStatus.Request)
             {
                 message.Body = string.Format(":r {0} {1}", notification.ToOperator, notification.Message);
             }

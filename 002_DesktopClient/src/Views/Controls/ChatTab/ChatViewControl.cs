@@ -15,8 +15,6 @@ using DesktopClient.Logic;
 using DesktopClient.Model;
 using DesktopClient.Network;
 using DesktopClient.ViewModel;
-using Res = DesktopClient.Properties.Resources;
-using DesktopClient.Model.BusinessLogging;
 using System.Windows.Shapes;
 using DesktopClient.Views.Controls.Common;
 using DesktopClient.View;
@@ -272,7 +270,7 @@ namespace DesktopClient.Views.Controls.ChatTab
 
 				// The tag is created before the field is cleared and before the quick response is
 				// made from the current message, so the response links to the new tag.
-				var tag = App.QuickResponses.CreateTag(NewTagText, fromLocalInput: true);
+				var tag = App.QuickResponses.CreateTag(NewTagText, lookForExisting: true);
 				NewTagText = string.Empty;
 
 				// Adding quick question and closing popup menu

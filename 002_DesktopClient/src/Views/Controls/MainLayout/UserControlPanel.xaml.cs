@@ -40,5 +40,18 @@ namespace DesktopClient.Views.Controls.MainLayout
                     };
             }
         }
+
+        private void StatisticsClick(object sender, System.Windows.RoutedEventArgs e)
+        {
+            new Views.Dialogs.RealtimeStatisticsWindow { Owner = System.Windows.Window.GetWindow(this) }.Show();
+        }
+
+        /// <summary>
+        /// The language items carry their culture in Tag; the view model asks before it restarts.
+        /// </summary>
+        private void LanguageClick(object sender, System.Windows.RoutedEventArgs e)
+        {
+            _viewmodel.Culture = (string)((System.Windows.FrameworkElement)sender).Tag;
+        }
     }
 }

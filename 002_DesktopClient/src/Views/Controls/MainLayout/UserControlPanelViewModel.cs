@@ -22,7 +22,7 @@ namespace DesktopClient.Views.Controls.MainLayout
         /// </summary>
         public string Culture {
             get {
-                if (App.Language != AppLanguage.Russian) 
+                if (App.Language != SupportedLanguages.ru) 
                     return "en-US";
                 
                 return "ru-RU";
@@ -168,7 +168,7 @@ namespace DesktopClient.Views.Controls.MainLayout
             {
                 return new RelayCommand(() =>
                                             {
-                                                Utils.OpenLink("site_url");
+                                                Utils.OpenLink("provider_url");
                                             });
             }
         }

@@ -59,7 +59,7 @@ namespace DesktopClient.Views.Controls.Settings
       App.Settings.AutoAwayInterval = txtAutoAway.Text.ToInteger(10);
       App.Settings.Autorun = chkAutorun.IsChecked ?? false;
       App.Settings.LimitQuickResponses = chkQuickResponses.IsChecked ?? false;
-      App.Settings.QuickResponsesMaxCount = App.Settings.LimitQuickResponses ? int.MaxValue : 0;
+      App.Settings.QuickResponsesMaxCount = App.Settings.LimitQuickResponses ? txtQuickResponses.Text.ToInteger(int.MaxValue) : int.MaxValue;
       App.Settings.ShowQuickResponsesTags = chkQuickResponsesTags.IsChecked ?? false;
       // Must run after LimitQuickResponses and ShowQuickResponsesTags are stored above, since it
       // reads those values back.

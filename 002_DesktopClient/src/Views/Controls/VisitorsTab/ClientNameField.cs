@@ -1,5 +1,4 @@
 using System.Runtime.Serialization;
-using DesktopClient.Localization;
 
 namespace DesktopClient.Views.Controls.VisitorsTab
 {

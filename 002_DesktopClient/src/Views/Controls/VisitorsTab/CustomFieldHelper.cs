@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Text;
 using System.Windows.Threading;
-using DesktopClient.Localization;
 using System.Security.Cryptography;
 using System.IO;
 using DesktopClient.Model;

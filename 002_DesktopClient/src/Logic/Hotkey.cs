@@ -1,0 +1,81 @@
+using System.Runtime.Serialization;
+using System.Text;
+using System.Windows.Input;
+
+namespace DesktopClient.Logic
+{
+    /// <summary>
+    /// A key with its modifiers. A struct, so an unset value is None; two hotkeys are equal when
+    /// key and modifiers are. Stored in settings through the DataContract serializer.
+    /// </summary>
+    [DataContract]
+    public struct Hotkey
+    {
+        public static readonly Hotkey None = new Hotkey();
+
+        /// <summary>
+        /// Takes the modifiers held on the keyboard at the moment of construction, so a key
+        /// event turned into a Hotkey carries Ctrl, Alt and Shift as pressed.
+        /// </summary>
+        public Hotkey(Key key)
+            : this()
+        {
+            Key = key;
+            Modifiers = Keyboard.Modifiers;
+        }
+
+        public Hotkey(Key key, bool ctrl, bool alt, bool shift)
+            : this()
+        {
+            Key = key;
+            Modifiers = (ctrl ? ModifierKeys.Control : ModifierKeys.None)
+                        | (alt ? ModifierKeys.Alt : ModifierKeys.None)
+                        | (shift ? ModifierKeys.Shift : ModifierKeys.None);
+        }
+
+        [DataMember]
+        public Key Key { get; private set; }
+
+        [DataMember]
+        public ModifierKeys Modifiers { get; private set; }
+
+        public bool IsNone
+        {
+            get { return Key == Key.None; }
+        }
+
+        public override bool Equals(object obj)
+        {
+            if (!(obj is Hotkey))
+            {
+                return false;
+            }
+            var other = (Hotkey)obj;
+            return Key == other.Key && Modifiers == other.Modifiers;
+        }
+
+        public override int GetHashCode()
+        {
+            return ((int)Key * 16) ^ (int)Modifiers;
+        }
+
+        /// <summary>
+        /// Display text such as "Ctrl+Alt+W"; None shows as an empty string.
+        /// </summary>
+        public override string ToString()
+        {
+            if (IsNone)
+            {
+                return string.Empty;
+            }
+
+            var text = new StringBuilder();
+            if ((Modifiers & ModifierKeys.Control) != 0) text.Append("Ctrl+");
+            if ((Modifiers & ModifierKeys.Alt) != 0) text.Append("Alt+");
+            if ((Modifiers & ModifierKeys.Shift) != 0) text.Append("Shift+");
+            if ((Modifiers & ModifierKeys.Windows) != 0) text.Append("Win+");
+            text.Append(Key);
+            return text.ToString();
+        }
+    }
+}
