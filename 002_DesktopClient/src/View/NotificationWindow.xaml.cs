@@ -45,7 +45,26 @@ namespace DesktopClient.View
             base.Show();
             // Only To is set, so the fade starts from the current opacity.
             BeginAnimation(OpacityProperty, new DoubleAnimation { To = opacity, Duration = TimeSpan.FromMilliseconds(showDelay) });
+
+            // After duration the toast fades out over hideDelay and closes; showing it again
+            // restarts the wait and replaces the fade.
+            if (_hideTimer == null)
+            {
+                _hideTimer = new System.Windows.Threading.DispatcherTimer();
+                _hideTimer.Tick += (s, e) =>
+                {
+                    _hideTimer.Stop();
+                    var fade = new DoubleAnimation { To = 0, Duration = TimeSpan.FromMilliseconds(hideDelay) };
+                    fade.Completed += (s2, e2) => Close();
+                    BeginAnimation(OpacityProperty, fade);
+                };
+            }
+            _hideTimer.Stop();
+            _hideTimer.Interval = TimeSpan.FromMilliseconds(duration);
+            _hideTimer.Start();
         }
+
+        private System.Windows.Threading.DispatcherTimer _hideTimer;
 
         void AlertWindow_MouseUp(object sender, MouseButtonEventArgs e)
         {
