@@ -271,6 +271,8 @@ namespace DesktopClient.View
         private void Comment_ConfirmEdit(object sender, RoutedEventArgs e)
         {
             _lastComment = txtComment.Text;
+            var visitor = DataContext as Visitor;
+            if (visitor != null) { visitor.Meta.Comment = txtComment.Text; visitor.Meta.Save(); }
 
             StopEditing();
         }
