@@ -78,6 +78,11 @@ namespace Awesomium.Windows.Controls
         {
         }
 
+        public void ResetZoom()
+        {
+            Zoom = 100;
+        }
+
         public void ExecuteJavascript(string script)
         {
             _lastError = Error.NotLive;
