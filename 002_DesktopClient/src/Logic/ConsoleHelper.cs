@@ -7,14 +7,15 @@ using System.Windows.Input;
 using System.Windows.Media;
 using DesktopClient.Model;
 using IronPython.Hosting;
+using IronPython.Runtime.Types;
 using Microsoft.Scripting.Hosting;
 
 namespace DesktopClient.Logic
 {
     /// <summary>
     /// The script console behind App.Console. Macros, plugins and typed commands run in Python
-    /// on one engine and one scope, in which App and BasePlugin are already imported; the
-    /// program's own types can be imported from their namespaces. What the runs print is kept,
+    /// on one engine and one scope, in which App and BasePlugin are already defined; the
+    /// program's other types can be imported from their namespaces. What the runs print is kept,
     /// so the console window also shows the output of the startup macros.
     /// </summary>
     public class ConsoleHelper
@@ -53,10 +54,19 @@ namespace DesktopClient.Logic
             _output = new MemoryStream();
             engine.Runtime.IO.SetOutput(_output, Encoding.UTF8);
             engine.Runtime.IO.SetErrorOutput(_output, Encoding.UTF8);
-            engine.Runtime.LoadAssembly(typeof(App).Assembly);
             _scope = engine.CreateScope();
-            engine.Execute("import clr\nfrom DesktopClient.Model import App\nfrom DesktopClient.Logic import BasePlugin", _scope);
+            _scope.SetVariable("App", DynamicHelpers.GetPythonTypeFromType(typeof(App)));
+            _scope.SetVariable("BasePlugin", DynamicHelpers.GetPythonTypeFromType(typeof(BasePlugin)));
             _engine = engine;
+            try
+            {
+                engine.Runtime.LoadAssembly(typeof(App).Assembly);
+            }
+            catch (Exception ex)
+            {
+                // App and BasePlugin are there all the same; only imports of other types fail.
+                Log.Warning(ex, "ConsoleHelper", "Scripts cannot import the program's types");
+            }
         }
 
         /// <summary>

@@ -50,7 +50,7 @@ namespace DesktopClient.Logic.BusinessLogging
         public readonly BusinessLogItem_TimeMeasurer VisitorListSwitchTime = new BusinessLogItem_TimeMeasurer("VisitorListSwitchTime");
 
         /// <summary>
-        /// Measurers of window opening times, shown as their own source in TimeMeasuresWindow.
+        /// The "windows" source of TimeMeasuresWindow; nothing in the program adds a measurer to it.
         /// </summary>
         public readonly List<BusinessLogItem_TimeMeasurer> WindowMeasures = new List<BusinessLogItem_TimeMeasurer>();
 

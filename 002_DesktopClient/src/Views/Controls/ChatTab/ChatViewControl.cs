@@ -277,6 +277,7 @@ namespace DesktopClient.Views.Controls.ChatTab
 				App.QuickResponses.CreateQuickResponse(
 					_viewmodel.CurrentMessage.Value,
 					tag);
+				App.QuickResponses.CommitAll();
 			}
 		}
 
@@ -293,6 +294,7 @@ namespace DesktopClient.Views.Controls.ChatTab
 			App.QuickResponses.CreateQuickResponse(
 				_viewmodel.CurrentMessage.Value,
 				tag);
+			App.QuickResponses.CommitAll();
 		}
 
 		internal void Initialize(Chat chat)
