@@ -42,8 +42,16 @@ namespace Coversant.SoapBox.Core
 
             foreach (var type in types)
             {
-                if (type.IsAbstract || !typeof(Packet).IsAssignableFrom(type))
+                try
+                {
+                    if (type.IsAbstract || !typeof(Packet).IsAssignableFrom(type))
+                        continue;
+                }
+                catch (TypeLoadException)
+                {
+                    // GetTypes may still hand out a type whose fields cannot load (Mono).
                     continue;
+                }
                 var attribute = type.GetCustomAttribute<AsynchronousPacketAttribute>();
                 if (attribute != null)
                     session.MessageFactory.Register(type, attribute.Parent);

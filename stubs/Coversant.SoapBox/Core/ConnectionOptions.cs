@@ -34,13 +34,13 @@ namespace Coversant.SoapBox.Core
         public bool RequireCompression { get; set; }
 
         /// <summary>
-        /// Belongs to the BOSH transport, which this stand-in does not carry.
+        /// Whether BOSH requests may be pipelined on one HTTP connection.
         /// </summary>
         public bool UseHttpPipelining { get; set; }
 
         /// <summary>
-        /// A BOSH endpoint; this stand-in speaks XMPP over TCP only and refuses to log in when it
-        /// is set.
+        /// A BOSH connection manager: when set, the session speaks XMPP over HTTP to it, and
+        /// HostName and Port are not used.
         /// </summary>
         public Uri BoshUri { get; set; }
 

@@ -1,14 +1,12 @@
 // Stands in for Coversant.SoapBox.Core.Session of the Coversant SoapBox XMPP library: one XMPP
-// client stream over TCP. Login opens the stream (STARTTLS when offered, SASL PLAIN, resource
-// binding, session); then one thread reads stanzas, answers waiting requests by id, and hands the
-// rest in order to a second thread that raises them, so a handler may wait for a reply.
+// client stream over TCP or BOSH (an ITransport). Login opens the stream (STARTTLS when offered
+// over TCP, SASL PLAIN, resource binding, session); then one thread reads stanzas, answers waiting
+// requests by id, and hands the rest in order to a second thread that raises them, so a handler
+// may wait for a reply.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Net.Security;
-using System.Net.Sockets;
 using System.Security;
 using System.Text;
 using System.Threading;
@@ -22,7 +20,7 @@ namespace Coversant.SoapBox.Core
 {
     public class Session
     {
-        private const string StreamsNamespace = "http://etherx.jabber.org/streams";
+        internal const string StreamsNamespace = "http://etherx.jabber.org/streams";
         private const int LoginTimeout = 30000;
         private static long _lastSocketId;
 
@@ -30,9 +28,7 @@ namespace Coversant.SoapBox.Core
         private readonly Dictionary<string, PendingSend> _pending = new Dictionary<string, PendingSend>();
         private readonly List<KeyValuePair<Type, Action<Packet>>> _handlers = new List<KeyValuePair<Type, Action<Packet>>>();
         private readonly BlockingCollection<Action> _dispatch = new BlockingCollection<Action>();
-        private TcpClient _client;
-        private Stream _stream;
-        private StanzaReader _reader;
+        private ITransport _transport;
         private Thread _readThread;
         private long _socketId;
         private volatile bool _closed;
@@ -83,13 +79,16 @@ namespace Coversant.SoapBox.Core
         public static void Login(Session session, string userName, string password, ConnectionOptions options, string resource, bool sendPresence)
         {
             options.Validate();
-            if (options.BoshUri != null)
-                throw new NotSupportedException("BOSH (" + options.BoshUri + ") is not available in this XMPP stand-in, which connects over TCP only");
             if (options.RequireCompression)
                 throw new StreamException("Stream compression is required but not available");
 
-            var host = string.IsNullOrEmpty(options.HostName) ? options.XMPPDomain : options.HostName;
-            session._client = ProxySocket.Connect(host, options.Port > 0 ? options.Port : 5222);
+            if (options.BoshUri != null)
+                session._transport = new BoshTransport(options.BoshUri, options.UseHttpPipelining);
+            else
+            {
+                var host = string.IsNullOrEmpty(options.HostName) ? options.XMPPDomain : options.HostName;
+                session._transport = new TcpTransport(ProxySocket.Connect(host, options.Port > 0 ? options.Port : 5222));
+            }
             try
             {
                 session.Open(userName, password, options, resource);
@@ -97,7 +96,7 @@ namespace Coversant.SoapBox.Core
             catch
             {
                 session._closed = true;
-                session._client.Close();
+                session._transport.Close();
                 throw;
             }
             if (sendPresence)
@@ -116,18 +115,16 @@ namespace Coversant.SoapBox.Core
         private void Open(string userName, string password, ConnectionOptions options, string resource)
         {
             _socketId = Interlocked.Increment(ref _lastSocketId);
-            _client.ReceiveTimeout = LoginTimeout;
-            _stream = _client.GetStream();
+            _transport.ReadTimeout = LoginTimeout;
             var domain = options.XMPPDomain;
 
             var features = OpenStream(domain);
-            if (features["starttls"] != null && options.EnableStartTLS)
+            var tcp = _transport as TcpTransport;
+            if (features["starttls"] != null && options.EnableStartTLS && tcp != null)
             {
                 Write("<starttls xmlns='urn:ietf:params:xml:ns:xmpp-tls'/>");
                 Expect(ReadElement(), "proceed");
-                var ssl = new SslStream(_stream, false);
-                ssl.AuthenticateAsClient(domain);
-                _stream = ssl;
+                tcp.StartTls(domain);
                 features = OpenStream(domain);
             }
             else if (options.RequireStartTLS)
@@ -154,7 +151,7 @@ namespace Coversant.SoapBox.Core
             if (sessionFeature != null && sessionFeature["optional"] == null)
                 Request("<iq type='set' id='session_1'><session xmlns='urn:ietf:params:xml:ns:xmpp-session'/></iq>", "session_1");
 
-            _client.ReceiveTimeout = 0;
+            _transport.ReadTimeout = 0;
             _connected = true;
             _readThread = new Thread(ReadLoop) { IsBackground = true, Name = "XMPP read " + _socketId };
             _readThread.Start();
@@ -162,14 +159,11 @@ namespace Coversant.SoapBox.Core
         }
 
         /// <summary>
-        /// Sends a stream header and returns the server's stream features.
+        /// Opens the stream and returns the server's stream features.
         /// </summary>
         private XmlElement OpenStream(string domain)
         {
-            Write("<?xml version='1.0'?><stream:stream to='" + SecurityElement.Escape(domain)
-                  + "' version='1.0' xmlns='jabber:client' xmlns:stream='" + StreamsNamespace + "'>");
-            _reader = new StanzaReader(_stream);
-            _reader.ReadStreamHeader();
+            Raise(OnXMLSent, _transport.OpenStream(domain));
             var features = ReadElement();
             Expect(features, "features");
             return features;
@@ -187,7 +181,7 @@ namespace Coversant.SoapBox.Core
 
         private XmlElement ReadElement()
         {
-            var document = _reader.ReadStanza();
+            var document = _transport.ReadStanza();
             if (document == null)
                 throw new StreamException("The server closed the stream");
             Raise(OnXMLReceived, document.DocumentElement.OuterXml);
@@ -225,11 +219,9 @@ namespace Coversant.SoapBox.Core
         {
             lock (_writeLock)
             {
-                if (_closed || _stream == null)
+                if (_closed || _transport == null)
                     throw new StreamException("The stream is not connected");
-                var bytes = Encoding.UTF8.GetBytes(xml);
-                _stream.Write(bytes, 0, bytes.Length);
-                _stream.Flush();
+                _transport.Write(xml);
             }
             Raise(OnXMLSent, logged ?? xml);
         }
@@ -275,32 +267,29 @@ namespace Coversant.SoapBox.Core
         }
 
         /// <summary>
-        /// Ends the stream from this side: closing tag, then the socket once the server has
-        /// answered (at most 2 s).
+        /// Ends the stream from this side: closing tag (or BOSH terminate), then the connection
+        /// once the server has answered (at most 2 s).
         /// </summary>
         internal void Close()
         {
             lock (_writeLock)
             {
-                if (_closed || _stream == null)
+                if (_closed || _transport == null)
                     return;
                 _closed = true;
                 _connected = false;
                 try
                 {
-                    var bytes = Encoding.UTF8.GetBytes("</stream:stream>");
-                    _stream.Write(bytes, 0, bytes.Length);
-                    _stream.Flush();
-                    _client.Client.Shutdown(SocketShutdown.Send);
+                    _transport.EndStream();
                 }
                 catch (Exception)
                 {
-                    // The socket is closed below anyway.
+                    // The connection is closed below anyway.
                 }
             }
             if (_readThread != null && _readThread != Thread.CurrentThread)
                 _readThread.Join(2000);
-            _client.Close();
+            _transport.Close();
         }
 
         private void ReadLoop()
@@ -310,7 +299,7 @@ namespace Coversant.SoapBox.Core
             try
             {
                 XmlDocument document;
-                while ((document = _reader.ReadStanza()) != null)
+                while ((document = _transport.ReadStanza()) != null)
                 {
                     var root = document.DocumentElement;
                     Raise(OnXMLReceived, root.OuterXml);
@@ -350,7 +339,7 @@ namespace Coversant.SoapBox.Core
                     handler(closedHere ? ConnectionCloseReason.Success : ConnectionCloseReason.Unknown);
             });
             _dispatch.CompleteAdding();
-            _client.Close();
+            _transport.Close();
         }
 
         private bool CompletePending(XmlDocument document)

@@ -1,5 +1,6 @@
 // Stands in for the static events of Coversant.SoapBox.Core.XMPPSocket in the Coversant SoapBox
-// XMPP library: the HTTP traffic of a connection (here, the HTTPS proxy's CONNECT exchange).
+// XMPP library: the HTTP traffic of a connection (the HTTPS proxy's CONNECT exchange, and the
+// request and status lines of BOSH requests).
 using System;
 
 namespace Coversant.SoapBox.Core

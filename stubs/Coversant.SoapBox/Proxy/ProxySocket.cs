@@ -1,6 +1,6 @@
 // Stands in for Coversant.Proxy.Client.ProxySocket of the Coversant SoapBox XMPP library: the proxy
-// settings of all connections, and the TCP connection itself, through an HTTPS (CONNECT) proxy
-// when UseHttpsProxy is set.
+// settings of all connections (BoshTransport reads those of the HTTP proxy), and the TCP
+// connection itself, through an HTTPS (CONNECT) proxy when UseHttpsProxy is set.
 using System;
 using System.IO;
 using System.Net.Sockets;
@@ -13,7 +13,7 @@ namespace Coversant.Proxy.Client
     public static class ProxySocket
     {
         /// <summary>
-        /// The HTTP proxy of the BOSH transport, which this stand-in does not carry.
+        /// BOSH requests go through the HTTP proxy HttpProxyServer:HttpProxyPort.
         /// </summary>
         public static bool UseHttpProxy { get; set; }
 
