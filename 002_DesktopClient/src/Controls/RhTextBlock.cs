@@ -44,6 +44,7 @@ namespace DesktopClient.Controls
 			}
 
 			_areas[ActionAreaPlace.Name].IsEnabled = true;
+			_areas[ActionAreaPlace.CobrowseIcon].IsEnabled = true;
 			_areas[ActionAreaPlace.CopyReferrer].IsEnabled = true;
 			_areas[ActionAreaPlace.CopyUrl].IsEnabled = true;
 			_areas[ActionAreaPlace.Url].IsEnabled = true;

@@ -6,7 +6,7 @@ namespace DesktopClient.Logic
 {
     /// <summary>
     /// A key with its modifiers. A struct, so an unset value is None; two hotkeys are equal when
-    /// key and modifiers are. Stored in settings through the DataContract serializer.
+    /// key, modifiers and RemovedAction are. Stored in settings through the DataContract serializer.
     /// </summary>
     [DataContract]
     public struct Hotkey
@@ -39,6 +39,18 @@ namespace DesktopClient.Logic
         [DataMember]
         public ModifierKeys Modifiers { get; private set; }
 
+        /// <summary>
+        /// Set only on the keyless entries HotkeyHelper keeps for removed bindings: the action
+        /// whose binding was removed, so that each removal has an entry of its own.
+        /// </summary>
+        [DataMember]
+        public string RemovedAction { get; private set; }
+
+        public static Hotkey Removed(HotkeyAction action)
+        {
+            return new Hotkey { RemovedAction = action.ToString() };
+        }
+
         public bool IsNone
         {
             get { return Key == Key.None; }
@@ -51,12 +63,12 @@ namespace DesktopClient.Logic
                 return false;
             }
             var other = (Hotkey)obj;
-            return Key == other.Key && Modifiers == other.Modifiers;
+            return Key == other.Key && Modifiers == other.Modifiers && RemovedAction == other.RemovedAction;
         }
 
         public override int GetHashCode()
         {
-            return ((int)Key * 16) ^ (int)Modifiers;
+            return ((int)Key * 16) ^ (int)Modifiers ^ (RemovedAction ?? string.Empty).GetHashCode();
         }
 
         /// <summary>

@@ -158,7 +158,8 @@ namespace DesktopClient.Logic
             // this hotkey is already set to something and should not be reset to default
             // we do not lock user hotkeys and allow them to be changed, but once deleted (e.g. set to None int the control),
             // we assume the user doesn't want to use it, so we don't set default hotkey when action doesn't have any shortcuts
-            if (_actions.ContainsValue(new HotkeyAction(action.Action, string.Empty)))
+            // nor when the user gave the default key to another action
+            if (_actions.ContainsValue(new HotkeyAction(action.Action, string.Empty)) || _actions.ContainsKey(new Hotkey(key, ctrl, alt, shift)))
                 return;
 
             SetHotKey(action.Action, string.Empty, new Hotkey(key, ctrl, alt, shift));
@@ -166,6 +167,11 @@ namespace DesktopClient.Logic
 
         public void SetHotKey(HotkeyAction action, Hotkey key)
         {
+            // A removal is kept under a keyless entry of the action's own, so that every removed
+            // default stays removed at the next start; an action without a key has none to remove.
+            if (key.IsNone && Get(action).IsNone) return;
+            if (key.IsNone) key = Hotkey.Removed(action);
+
             // Setting the key an action already has does nothing and raises no event.
             Hotkey current = Get(action);
             if (current.Equals(key)) return;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using DesktopClient.Model;
 using DesktopClient.View;
+using IronPython.Runtime.Types;
 
 namespace DesktopClient.Logic
 {
@@ -14,8 +15,9 @@ namespace DesktopClient.Logic
 
     public virtual bool Install()
     {
-      // delete all previous instances of the plugin
-      foreach (var oldPlugin in App.Plugins.ActivePlugins.Where(c => c.GetType() == this.GetType()).ToList()) {
+      // delete all previous instances of the plugin; the Python classes of all plugins share one
+      // CLR type, so a plugin is known by its class name
+      foreach (var oldPlugin in App.Plugins.ActivePlugins.Where(c => PythonType.Get__name__(DynamicHelpers.GetPythonType(c)) == PythonType.Get__name__(DynamicHelpers.GetPythonType(this))).ToList()) {
         App.Plugins.ActivePlugins.Remove(oldPlugin);
         oldPlugin.Uninstall();
       }

@@ -12,6 +12,7 @@ using DesktopClient.Logic.BusinessLogging;
 using DesktopClient.View;
 using DesktopClient.Views.Controls;
 using DesktopClient.XMPP;
+using Microsoft.Win32;
 
 namespace DesktopClient.Model
 {
@@ -175,6 +176,29 @@ namespace DesktopClient.Model
         public static void InitializeRemoteDiagnostics()
         {
             Log.SendToRemoteDiagnostics = true;
+        }
+
+        /// <summary>
+        /// Start with Windows: while Settings.Autorun is on, the current user's Run key starts this
+        /// executable with /autorun (DesktopApplication.IsStartedAutomatically); otherwise the entry
+        /// is removed. Start-up runs it too, so the entry follows the exe into a new version folder.
+        /// </summary>
+        public static void UpdateAutorun()
+        {
+            try
+            {
+                using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                {
+                    if (Settings.Autorun)
+                        key.SetValue(WhiteLabel.Executable, "\"" + Assembly.GetEntryAssembly().Location + "\" /autorun");
+                    else if (key.GetValue(WhiteLabel.Executable) != null)
+                        key.DeleteValue(WhiteLabel.Executable);
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Warning(ex, "App", "Cannot update the start-with-Windows entry");
+            }
         }
 
         /// <summary>

@@ -876,6 +876,9 @@ namespace DesktopClient.Model
             App.InitializeRemoteDiagnostics();
             if (!RemoteDiagnosticsHelper.Connection.IsConnected)
             {
+                // Support lets itself in with the access code it generated (the "diagnostics"
+                // switch) and gave the operator.
+                if (new RemoteDiagnosticsAccessWindow().ShowDialog() != true) return;
                 App.Settings.ConnectToRemoteDiagnostic = true;
                 RemoteDiagnosticsHelper.Connection.Connect();
             }

@@ -2125,6 +2125,7 @@ namespace DesktopClient.Model
             switch (notification.Type)
             {
                 case DesktopCommandNotification.Types.GetInvitationHistory:
+                case DesktopCommandNotification.Types.InvitationHistory:
                     {
                         // A null conversion ends processing; existing invitations with the same id
                         // are not duplicated.

@@ -14,11 +14,22 @@ namespace DesktopClient.Model
     {
         private readonly string _visitorName;
         private string _comment;
+        private bool _applying;
+        private bool _savePending;
 
         protected VisitorMeta(string visitorName)
         {
             _visitorName = visitorName;
             Tags = new NotifiableObservableCollection<VisitorTag>();
+            // Tags changed in the visitor details are saved once the change is done (a replaced
+            // tag is a remove and an insert).
+            Tags.CollectionChanged += (s, e) =>
+            {
+                if (_applying || _savePending)
+                    return;
+                _savePending = true;
+                App.Miscalenious.DoOnUIThreadAsync(() => { _savePending = false; Save(); });
+            };
         }
 
         /// <param name="visitorName">The user name of the visitor's JID.</param>
@@ -87,6 +98,7 @@ namespace DesktopClient.Model
             ModifiedOperator = data.ModifiedOperator;
             ModifiedDate = data.ModifiedDate;
 
+            _applying = true;
             Tags.Clear();
             foreach (var label in data.Tags ?? Enumerable.Empty<string>())
             {
@@ -94,6 +106,7 @@ namespace DesktopClient.Model
                 if (App.Visitors.VisitorTagsCache.TryGetValue(label, out tag))
                     Tags.Add(tag);
             }
+            _applying = false;
         }
 
         public event PropertyChangedEventHandler PropertyChanged;

@@ -1,6 +1,3 @@
-using System;
-using System.IO;
-using System.Xml.Linq;
 using WeltaTra;
 
 namespace DesktopClient.Model
@@ -8,14 +5,10 @@ namespace DesktopClient.Model
     /// <summary>
     /// The brand the client runs under. Load takes the application name from the install folder
     /// (the entrypoint file that the launcher and the updater read) and the update channel from
-    /// update.config, then applies an optional whitelabel.xml next to the executable, whose root
-    /// element may carry the attributes Title, Executable, Channel, Mode, WhiteMode, Theme and
-    /// Updater. A channel named there is locked: the server cannot change it.
+    /// update.config.
     /// </summary>
     public class WhiteLabel
     {
-        public const string FileName = "whitelabel.xml";
-
         public string Title = "TalneDor";
 
         /// <summary>
@@ -52,24 +45,6 @@ namespace DesktopClient.Model
             Executable = UpdateConfig.ApplicationName;
             Title = Executable;
             Channel = UpdateConfig.Read().Channel ?? Channel;
-
-            var file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, FileName);
-            if (!File.Exists(file))
-                return;
-
-            var root = XElement.Load(file);
-            Title = (string)root.Attribute("Title") ?? Title;
-            Executable = (string)root.Attribute("Executable") ?? Executable;
-            Theme = (string)root.Attribute("Theme") ?? Theme;
-            Updater = (string)root.Attribute("Updater") ?? Updater;
-            WhiteMode = (bool?)root.Attribute("WhiteMode") ?? WhiteMode;
-            if (root.Attribute("Mode") != null)
-                Mode = (Modes)Enum.Parse(typeof(Modes), (string)root.Attribute("Mode"), true);
-            if (root.Attribute("Channel") != null)
-            {
-                Channel = (string)root.Attribute("Channel");
-                IsChannelLocked = true;
-            }
         }
     }
 }

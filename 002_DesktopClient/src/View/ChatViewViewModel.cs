@@ -636,6 +636,19 @@ namespace DesktopClient.View
 				View.FocusOnTextBox();
 			}); }
 		}
+		/// <summary>
+		/// Run by the quick response popup with the picked entry: a response's text goes into the
+		/// message box; a tag only opens its responses.
+		/// </summary>
+		public ICommand UseQuickResponseCommand
+		{
+			get { return new RelayCommand<QuickResponseAggregateContainer>(container =>
+			{
+				if (container.Response == null) return;
+				CurrentMessage.Value = container.Response.Text ?? "";
+				View.MoveCursorToLastSymbolAtChat();
+			}); }
+		}
 
 		public bool IsSendEmailOpen
 		{

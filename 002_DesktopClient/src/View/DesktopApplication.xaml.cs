@@ -50,7 +50,7 @@ namespace DesktopClient.View
                 if (!App.CheckExistingInstance()) return;
 
                 // Show splash screen first
-                _splashScreen = new SplashScreen("/Media/Images/splashscreen.png");
+                _splashScreen = new SplashScreen("Media/Images/splashscreen.png");
                 _splashScreen.Show(true, false);
 
                 App.ValidateSettings();
@@ -88,6 +88,7 @@ namespace DesktopClient.View
                 GetString.ErrorHandler = key => Log.Warning("Localization", "String lookup failed", "String : {0}", key);
 
                 DesktopApplication.IsStartedAutomatically = e.Args.Contains("/autorun");
+                App.UpdateAutorun();
 
                 // Overwrites the version that the upgrade check above just stored, using
                 // App.Version in place of the executing assembly's version.

@@ -246,7 +246,8 @@ namespace DesktopClient.View
 
         private void Comment_CancelEdit(object sender, RoutedEventArgs e)
         {
-            txtComment.Text = _lastComment;
+            // SetCurrentValue keeps the binding to Meta.Comment, which a plain set would drop.
+            txtComment.SetCurrentValue(TextBox.TextProperty, _lastComment);
 
             StopEditing();
         }

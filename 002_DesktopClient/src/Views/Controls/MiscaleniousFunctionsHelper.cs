@@ -63,11 +63,17 @@ namespace DesktopClient.Views.Controls
             try
             {
                 var txt = new TextRange(document.ContentStart, document.ContentEnd);
-                var stream = Application.GetResourceStream(new Uri(rtf, UriKind.RelativeOrAbsolute));
+                var stream = rtf.StartsWith("/") || rtf.StartsWith("pack:") ? Application.GetResourceStream(new Uri(rtf, UriKind.RelativeOrAbsolute)) : null;
                 if (stream != null)
                 {
                     Stream file = stream.Stream;
                     txt.Load(file, DataFormats.Rtf);
+                }
+                else
+                {
+                    // A server notice brings the document itself, RTF or plain text, rather than
+                    // the path of a resource.
+                    txt.Load(new MemoryStream(Encoding.UTF8.GetBytes(rtf)), rtf.StartsWith("{\\rtf") ? DataFormats.Rtf : DataFormats.Text);
                 }
 
                 // Links are wired even when no RTF was loaded, so any links already in the

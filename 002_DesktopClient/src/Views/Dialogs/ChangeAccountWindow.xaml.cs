@@ -162,7 +162,12 @@ namespace DesktopClient.Views.Dialogs
 			}
 
 			Close();
+			// From the login screen the login callback, which makes closing the main window end
+			// the application, never runs.
+			DesktopApplication.Current.ShutdownMode = ShutdownMode.OnMainWindowClose;
 			App.Router.ResetVisitorListRevision();
+			// The offline visitors tab shows the new account's cache.
+			App.Visitors.LocalCache.Load();
 			App.UI.RefreshTitle();
 			App.Miscalenious.DoOnUIThreadAsync(App.QuickResponses.Initialize);
 		}

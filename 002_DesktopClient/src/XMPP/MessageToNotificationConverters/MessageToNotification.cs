@@ -317,7 +317,8 @@ namespace DesktopClient.XMPP.MessageToNotificationConverters
                     // milliseconds so the notifications from one message keep their order, e.g.
                     // the third one gets +2 ms.
                     n.TimeStamp = message.TimeStamp + (App.Provider.CurrentSession?.ServerTimeShift ?? TimeSpan.FromHours(4)) + TimeSpan.FromMilliseconds(i);
-                    n.MessageId = message.ID;
+                    if (n == nf)
+                        n.MessageId = message.ID;
                     if (message.From != null)
                     {
                         n.From = message.From.ToString().ToLowerInvariant();

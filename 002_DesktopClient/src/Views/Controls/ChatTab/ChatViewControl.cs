@@ -1118,7 +1118,7 @@ namespace DesktopClient.Views.Controls.ChatTab
 			// Adding visitor details view
 			if (visitorDetailsPlaceholder != null && visitorDetailsPlaceholder.Content == null)
 			{
-				visitorDetailsPlaceholder.Content = new VisitorDetailsView();
+				visitorDetailsPlaceholder.Content = new VisitorDetailsView { DataContext = _viewmodel.Visitor };
 			}
 
 			// The tab control is shown after a 50 ms delay, once layout has given it a non-zero

@@ -105,9 +105,9 @@ namespace DesktopClient.Views.Controls.Common
         {
             var responses = _containers.SelectMany(c => c.QuickResponses.Where(q => q.Selected)).Select(c => c.Response).ToList();
 
-            // All creates and tag additions happen between BeginTransaction and Commit, so an
-            // import is applied as one batch.
-            App.QuickResponses.BeginTransaction();
+            // The quick response window that hosts this page began the transaction when it
+            // opened; a new one here would drop the edits made there before the import from the
+            // Commit below and from the window's own.
 
             foreach (var response in responses)
             {

@@ -58,6 +58,7 @@ namespace DesktopClient.Views.Controls.Settings
       App.Settings.AutoOfflineEnabled = cmbAutoAway.SelectedIndex == 1;
       App.Settings.AutoAwayInterval = txtAutoAway.Text.ToInteger(10);
       App.Settings.Autorun = chkAutorun.IsChecked ?? false;
+      App.UpdateAutorun();
       App.Settings.LimitQuickResponses = chkQuickResponses.IsChecked ?? false;
       App.Settings.QuickResponsesMaxCount = App.Settings.LimitQuickResponses ? txtQuickResponses.Text.ToInteger(int.MaxValue) : int.MaxValue;
       App.Settings.ShowQuickResponsesTags = chkQuickResponsesTags.IsChecked ?? false;
