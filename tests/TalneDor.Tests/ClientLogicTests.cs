@@ -71,8 +71,10 @@ namespace TalneDor.Tests
 
     /// <summary>
     /// Start-up (jobs 8, 21): the settings it reads and stores, and the brand WhiteLabel.Load
-    /// takes from the install folder and update.config.
+    /// takes from the install folder and update.config. It shares its collection with the other
+    /// tests that set the XDG_* variables, so none of them runs beside it.
     /// </summary>
+    [Collection("AllUsersProfile")]
     public class ClientStartupTests : IDisposable
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "clientlogic-" + Guid.NewGuid().ToString("N"));

@@ -215,7 +215,8 @@ namespace TalneDor.Tests
             _peer.EchoPresence = true;
             WaitForState(OnlineState.Away, () => App.Connection.GoAway());
             _peer.WaitFor(s => s.LocalName == "presence" && s["show"] != null && s["show"].InnerText == "away", "away presence");
-            Assert.Equal((int)OnlineState.Away, App.Settings.AwayState);
+            // The state is stored just after it changes, on the session's thread.
+            Assert.True(SpinWait.SpinUntil(() => App.Settings.AwayState == (int)OnlineState.Away, XmppPeer.SafetyTimeout));
         }
 
         [Fact]
