@@ -32,6 +32,7 @@ namespace DesktopClient.Model
         private VisitorTemplates _visitorListMode;
         private int _onlineCount;
         private int _unreadChatsCount;
+        private bool _repeatingSound;
 
         public RouteprinoZa()
         {
@@ -258,6 +259,27 @@ namespace DesktopClient.Model
 
             if (App.Settings.SoundsEnabled && (!active || App.Settings.PlaySoundAlways))
                 PlaySound(App.Settings.LongIncomingSound ? Sounds.IncomingMessageLong : Sounds.IncomingMessage);
+
+            if (App.Settings.RepeatShortSound && !_repeatingSound)
+            {
+                _repeatingSound = true;
+                Utils.SetTimeout(RepeatShortSound, SoundDuration.Get(Sounds.IncomingMessageLong));
+            }
+        }
+
+        /// <summary>
+        /// With RepeatShortSound the short incoming sound comes again, a long sound's length
+        /// apart, while a chat stays unread; the sound settings apply to each repeat.
+        /// </summary>
+        private void RepeatShortSound()
+        {
+            _repeatingSound = App.Settings.RepeatShortSound && UnreadChatsCount > 0;
+            if (!_repeatingSound)
+                return;
+
+            if (App.Settings.SoundsEnabled && !App.Settings.LongIncomingSound && (!Utils.IsActive(App.UI.MainWindow) || App.Settings.PlaySoundAlways))
+                PlaySound(Sounds.IncomingMessage);
+            Utils.SetTimeout(RepeatShortSound, SoundDuration.Get(Sounds.IncomingMessageLong));
         }
 
         public void UpdateUnreadMessagesCounter()

@@ -28,6 +28,15 @@ namespace DesktopClient.Model
         [DllImport("user32.dll")]
         private static extern IntPtr GetForegroundWindow();
 
+        [DllImport("user32.dll")]
+        private static extern bool GetLastInputInfo(ref LastInputInfo info);
+
+        private struct LastInputInfo
+        {
+            public uint Size;
+            public uint Time;
+        }
+
 
 
         public static void ExecuteAsync(Action action, Action callback)
@@ -279,6 +288,16 @@ namespace DesktopClient.Model
             // True only when this exact window is the foreground window; an owned or child window
             // having focus counts as false.
             return GetForegroundWindow() == new WindowInteropHelper(wnd).Handle;
+        }
+
+        /// <summary>
+        /// Time since the last keyboard or mouse input of the session, in any application.
+        /// </summary>
+        public static TimeSpan GetIdleTime()
+        {
+            var info = new LastInputInfo { Size = (uint)Marshal.SizeOf(typeof(LastInputInfo)) };
+            GetLastInputInfo(ref info);
+            return TimeSpan.FromMilliseconds(unchecked((uint)Environment.TickCount - info.Time));
         }
     }
 }

@@ -52,6 +52,7 @@ namespace DesktopClient.XMPP
         public event EventHandler<EventArgs<MessageErrorPacket>> ErrorMessageReceived;
         private OnlineState _state = OnlineState.Offline;
         private OnlineState _reloginState = OnlineState.Offline;
+        private OnlineState? _autoState;
 
         public event EmptyEventHandler Connected;
         public event EmptyEventHandler Disconnected;
@@ -168,6 +169,7 @@ namespace DesktopClient.XMPP
                 };
 
             SendPresenceEveryPeriod(TimeSpan.FromMinutes(2));
+            GoAwayWhenIdle(TimeSpan.FromSeconds(5));
             MakeInitEveryPeriod(TimeSpan.FromHours(1)); 
             App.Router.Initialize();
         }
@@ -221,6 +223,32 @@ namespace DesktopClient.XMPP
                     catch (Exception ex)
                     {
                         ExceptionManager.Error(ex, "ConnectionHelper", "Cannot send presence");
+                    }
+                };
+            timer.Start();
+        }
+
+        /// <summary>
+        /// With AutoAwayEnabled, an online operator with no input for AutoAwayInterval minutes
+        /// goes away (offline with AutoOfflineEnabled); at the next input the operator comes back
+        /// online, unless the state was changed by hand meanwhile.
+        /// </summary>
+        void GoAwayWhenIdle(TimeSpan period)
+        {
+            var timer = new DispatcherTimer {Interval = period};
+            timer.Tick += (_, __) =>
+                {
+                    var idle = Utils.GetIdleTime() >= TimeSpan.FromMinutes(App.Settings.AutoAwayInterval);
+                    if (_autoState == null && idle && App.Settings.AutoAwayEnabled && State == OnlineState.Online)
+                    {
+                        Log.Information("ConnectionHelper", "Automatic away, offline: " + App.Settings.AutoOfflineEnabled);
+                        _autoState = App.Settings.AutoOfflineEnabled ? OnlineState.Offline : OnlineState.Away;
+                        if (_autoState == OnlineState.Offline) GoOffline(); else GoAway();
+                    }
+                    else if (_autoState != null && !idle)
+                    {
+                        if (State == _autoState) GoOnline();
+                        _autoState = null;
                     }
                 };
             timer.Start();
