@@ -3,7 +3,6 @@
 // show. Write is the one way in for a logger.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 
 namespace Gibraltar.Agent
 {
@@ -92,23 +91,11 @@ namespace Gibraltar.Agent
         }
 
         /// <summary>
-        /// Writes a message to the session. Exception, detailsXml and args may be null; with args,
-        /// description is a format string.
+        /// Writes a message to the session. Exception and detailsXml may be null.
         /// </summary>
         public static void Write(LogMessageSeverity severity, Exception exception, string detailsXml, string category,
-                                 string caption, string description, params object[] args)
+                                 string caption, string description)
         {
-            if (description != null && args != null && args.Length > 0)
-            {
-                try
-                {
-                    description = string.Format(CultureInfo.CurrentCulture, description, args);
-                }
-                catch (FormatException)
-                {
-                }
-            }
-
             var message = new LogMessage
             {
                 Timestamp = DateTime.Now,

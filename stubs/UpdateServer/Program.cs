@@ -69,6 +69,7 @@ namespace UpdateServer
                     return;
 
                 var uri = new Uri(_baseUri, requestLine.Split(' ')[1]);
+                var file = uri.AbsolutePath.StartsWith("/files/") ? FileInFolder(uri.AbsolutePath.Substring("/files/".Length)) : null;
                 var status = "200 OK";
                 var contentType = "text/xml; charset=utf-8";
                 byte[] body;
@@ -76,10 +77,10 @@ namespace UpdateServer
                     body = Encoding.UTF8.GetBytes(VersionXml(HttpUtility.ParseQueryString(uri.Query)["channel"]));
                 else if (uri.AbsolutePath.StartsWith("/updates/") && uri.AbsolutePath.EndsWith(".xml"))
                     body = Encoding.UTF8.GetBytes(VersionXml("test"));
-                else if (uri.AbsolutePath.StartsWith("/files/") && FileInFolder(uri.AbsolutePath.Substring("/files/".Length)) != null)
+                else if (file != null)
                 {
                     contentType = "application/zip";
-                    body = File.ReadAllBytes(FileInFolder(uri.AbsolutePath.Substring("/files/".Length)));
+                    body = File.ReadAllBytes(file);
                 }
                 else
                 {

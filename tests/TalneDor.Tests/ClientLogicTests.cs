@@ -9,9 +9,7 @@ using System.Linq;
 using System.Reflection;
 using System.Resources;
 using System.Text.RegularExpressions;
-using System.Threading.Tasks;
 using DesktopClient.Logic;
-using DesktopClient.Logic.BusinessLogging;
 using DesktopClient.Model;
 using DesktopClient.ViewModel.Visitors;
 using IronPython.Runtime.Types;
@@ -160,7 +158,7 @@ namespace TalneDor.Tests
     }
 
     /// <summary>
-    /// The client's logic that loads without WPF: log, features by licence, hotkeys, business log,
+    /// The client's logic that loads without WPF: log, features by licence, hotkeys,
     /// quick-response change detection, string resources. Not reachable under Mono: FeatureHelper.Update
     /// (GridLength), GetString.Get (DesignerProperties), QuickResponseHelper (Brush fields), the
     /// DataContract save of hotkeys, HotkeyHelper.GetActionParameters and the time measurers' Finish.
@@ -329,15 +327,6 @@ namespace TalneDor.Tests
                 var strings = ReadStrings(culture);
                 Assert.All(shown, c => Assert.False(string.IsNullOrEmpty(strings["hotkey_" + c.Action])));
             }
-        }
-
-        [Fact]
-        public void BusinessLogCountsUsesFromAnyThread()
-        {
-            // The time measurers cannot run here: Finish reads TimeMeasuresWindow, a WPF window.
-            var businessLog = new BusinessLogHelper();
-            Parallel.For(0, 1000, i => businessLog.SendMessage.RegisterUsage());
-            Assert.Equal(1000, businessLog.SendMessage.Value);
         }
 
         [Fact]

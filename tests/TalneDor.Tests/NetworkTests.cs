@@ -39,7 +39,7 @@ namespace TalneDor.Tests
         /// Where ConnectionHelper saves the settings: one folder, as Mono's settings provider keeps
         /// the folder of its first save for the whole process.
         /// </summary>
-        private static readonly string Home = Path.Combine(Path.GetTempPath(), "talnedor-nettests");
+        private static readonly string Home = Path.Combine(Path.GetTempPath(), "talnedor-nettests-" + Guid.NewGuid().ToString("N"));
         private static volatile Action _disconnected;
         private readonly XmppPeer _peer = new XmppPeer();
         private readonly string[] _previous = { Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"), Environment.GetEnvironmentVariable("XDG_DATA_HOME") };

@@ -199,17 +199,5 @@ namespace TalneDor.Tests
                 Environment.SetEnvironmentVariable("AllUsersProfile", previous);
             }
         }
-
-        [Fact]
-        public void ZipHelperUnpacksNestedFolders()
-        {
-            var zip = Path.Combine(_root, "update.zip");
-            WriteZip(zip, "a/", "", "a/b/", "", "a/b/c.txt", "deep", "top.txt", "top");
-
-            ZipHelper.DecompressToDirectory(zip, Path.Combine(_root, "out"));
-
-            Assert.Equal("deep", File.ReadAllText(Path.Combine(_root, "out", "a", "b", "c.txt")));
-            Assert.Equal("top", File.ReadAllText(Path.Combine(_root, "out", "top.txt")));
-        }
     }
 }

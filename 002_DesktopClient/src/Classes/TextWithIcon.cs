@@ -6,14 +6,13 @@ namespace DesktopClient.Model
 {
 	/// <summary>
 	/// A visitor column value shown as text with an optional icon (operating system, browser,
-	/// search engine). Icon is the image path, IconSource the loaded image or null.
+	/// search engine). IconSource is the image loaded from the given path, or null.
 	/// </summary>
 	public struct TextWithIcon
 	{
 		public static readonly TextWithIcon Empty = Get("");
 
 		public string Text { get; private set; }
-		public string Icon { get; private set; }
 		public ImageSource IconSource { get; private set; }
 
 		public static TextWithIcon Get(string text, string icon = null)
@@ -30,7 +29,7 @@ namespace DesktopClient.Model
 					Log.Error(exception, "TextWithIcon", "Cannot load image " + icon);
 				}
 			}
-			return new TextWithIcon { Text = text, Icon = icon, IconSource = source };
+			return new TextWithIcon { Text = text, IconSource = source };
 		}
 
 		public override string ToString()

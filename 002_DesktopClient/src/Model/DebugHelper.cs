@@ -872,14 +872,14 @@ namespace DesktopClient.Model
         private void ReconnectRemoteDiagnostics()
         {
             // Remote diagnostics are initialized before the connection state is read, and each
-            // call flips the connection. The choice is saved, so the next start restores it.
+            // call flips the connection. Settings are saved in both branches.
             App.InitializeRemoteDiagnostics();
             if (!RemoteDiagnosticsHelper.Connection.IsConnected)
             {
                 // Support lets itself in with the access code it generated (the "diagnostics"
                 // switch) and gave the operator.
                 if (new RemoteDiagnosticsAccessWindow().ShowDialog() != true) return;
-                App.Settings.ConnectToRemoteDiagnostic = true;
+                App.Settings.ConnectToRemoteDiagnostic = false;
                 RemoteDiagnosticsHelper.Connection.Connect();
             }
             else

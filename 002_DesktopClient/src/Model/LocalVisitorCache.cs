@@ -90,10 +90,7 @@ namespace DesktopClient.Model
             set
             {
                 _maxCount = value;
-                while (_items.Count > _maxCount)
-                    _items.RemoveAt(_items.Count - 1);
-                Execute("DELETE FROM visitors WHERE operator = @operator AND id NOT IN (SELECT id FROM visitors WHERE operator = @operator ORDER BY updated DESC LIMIT @max)", null);
-                OnPropertyChanged("Count");
+                Trim();
             }
         }
 
@@ -174,12 +171,20 @@ namespace DesktopClient.Model
                 command.Parameters.AddWithValue("@updated", data.LastUpdate.Ticks);
                 command.Parameters.AddWithValue("@data", data.BinarySerialize());
             });
-            Execute("DELETE FROM visitors WHERE operator = @operator AND id NOT IN (SELECT id FROM visitors WHERE operator = @operator ORDER BY updated DESC LIMIT @max)", null);
 
             _searchTexts[visitor.Id] = search;
             _items.Insert(0, visitor);
+            Trim();
+        }
+
+        /// <summary>
+        /// Drops the oldest visitors beyond MaxCount, from the tab and from the file.
+        /// </summary>
+        private void Trim()
+        {
             while (_items.Count > _maxCount)
                 _items.RemoveAt(_items.Count - 1);
+            Execute("DELETE FROM visitors WHERE operator = @operator AND id NOT IN (SELECT id FROM visitors WHERE operator = @operator ORDER BY updated DESC LIMIT @max)", null);
             OnPropertyChanged("Count");
         }
 

@@ -29,11 +29,6 @@ public static class Log
         Write(LogMessageSeverity.Verbose, null, null, category, caption, description, args);
     }
 
-    public static void Verbose(Exception exception, string category, string caption = null, string description = null, params object[] args)
-    {
-        Write(LogMessageSeverity.Verbose, exception, null, category, caption, description, args);
-    }
-
     public static void Information(string caption)
     {
         Write(LogMessageSeverity.Information, null, null, null, caption, null, null);

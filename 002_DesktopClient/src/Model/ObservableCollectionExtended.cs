@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 
@@ -11,15 +10,6 @@ namespace DesktopClient.Model
     public class ObservableCollectionExtended<T> : ObservableCollection<T>
     {
         private bool _frozen;
-
-        public ObservableCollectionExtended()
-        {
-        }
-
-        public ObservableCollectionExtended(IEnumerable<T> items)
-            : base(items)
-        {
-        }
 
         public void Freeze()
         {

@@ -709,7 +709,6 @@ namespace DesktopClient.Model
         {
             get
             {
-                // The instance field only marks the first lookup; later reads hit the static cache.
                 if (String.IsNullOrEmpty(Os))
                     return TextWithIcon.Empty;
                 TextWithIcon result;

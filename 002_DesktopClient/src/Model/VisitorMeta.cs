@@ -52,10 +52,6 @@ namespace DesktopClient.Model
 
         public NotifiableObservableCollection<VisitorTag> Tags { get; private set; }
 
-        public string ModifiedOperator { get; private set; }
-
-        public DateTime? ModifiedDate { get; private set; }
-
         /// <summary>
         /// Reads the notes in the background and applies them on the UI thread.
         /// </summary>
@@ -95,8 +91,6 @@ namespace DesktopClient.Model
         private void Apply(VisitorMetaData data)
         {
             Comment = data.Comment;
-            ModifiedOperator = data.ModifiedOperator;
-            ModifiedDate = data.ModifiedDate;
 
             _applying = true;
             Tags.Clear();

@@ -49,17 +49,7 @@ namespace DesktopClient.View
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            var ownParameter = Parameter;
-            if (parameter != null)
-                Parameter = ToParameter(parameter);
-            try
-            {
-                return ConvertBack(value is T ? (T)value : default(T));
-            }
-            finally
-            {
-                Parameter = ownParameter;
-            }
+            return ConvertBack(value is T ? (T)value : default(T));
         }
 
         /// <summary>

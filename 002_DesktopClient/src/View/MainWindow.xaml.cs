@@ -255,7 +255,7 @@ namespace DesktopClient.View
                 Icon = System.Drawing.Icon.ExtractAssociatedIcon(Assembly.GetEntryAssembly().Location),
                 ContextMenu = new Forms.ContextMenu(new[]
                 {
-                    new Forms.MenuItem(GetString.Get("txt_tray_OpenApplication"), (s, e) => RestoreFromTray()),
+                    new Forms.MenuItem(GetString.Get("txt_tray_OpenApplication"), (s, e) => App.UI.ShowMainWindow()),
                     _trayAlwaysShow,
                     new Forms.MenuItem("-"),
                     new Forms.MenuItem(GetString.Get("txt_tray_Exit"), (s, e) => App.Exit(false))
@@ -263,7 +263,7 @@ namespace DesktopClient.View
             };
             _trayIcon.MouseClick += (s, e) =>
             {
-                if (e.Button == Forms.MouseButtons.Left) RestoreFromTray();
+                if (e.Button == Forms.MouseButtons.Left) App.UI.ShowMainWindow();
             };
             UpdateTrayIcon();
         }
@@ -290,12 +290,6 @@ namespace DesktopClient.View
             if (_trayTipShown) return;
             _trayTipShown = true;
             _trayIcon.ShowBalloonTip(3000, Title, GetString.Get("txt_tray_ApplicationIsStillRunning"), Forms.ToolTipIcon.Info);
-        }
-
-        private void RestoreFromTray()
-        {
-            _inTray = false;
-            App.UI.ShowMainWindow();
         }
 
         #endregion

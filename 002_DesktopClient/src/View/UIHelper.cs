@@ -99,7 +99,6 @@ namespace DesktopClient.View
             MainWindow.Show();
             if (MainWindow.WindowState == WindowState.Minimized) MainWindow.WindowState = WindowState.Normal;
             MainWindow.Activate();
-            UpdateTrayIcon();
         }
 
         public void HideMainWindow()

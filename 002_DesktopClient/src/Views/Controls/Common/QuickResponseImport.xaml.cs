@@ -105,9 +105,9 @@ namespace DesktopClient.Views.Controls.Common
         {
             var responses = _containers.SelectMany(c => c.QuickResponses.Where(q => q.Selected)).Select(c => c.Response).ToList();
 
-            // The quick response window that hosts this page began the transaction when it
-            // opened; a new one here would drop the edits made there before the import from the
-            // Commit below and from the window's own.
+            // The creates and tag additions below join the transaction that the hosting quick
+            // response window began when it opened, so the Commit below sends the edits made
+            // there before the import too.
 
             foreach (var response in responses)
             {
