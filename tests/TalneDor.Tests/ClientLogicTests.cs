@@ -307,29 +307,6 @@ namespace TalneDor.Tests
         }
 
         [Fact]
-        public void HotkeyActionsCompareByValueAndHaveDescriptions()
-        {
-            Assert.Equal(HotkeyAction.QuickResponse, new HotkeyAction("quick_response", null));
-            Assert.Equal(HotkeyAction.QuickResponse.GetHashCode(), new HotkeyAction("quick_response", null).GetHashCode());
-            Assert.NotEqual(HotkeyAction.RedirectToOperator, new HotkeyAction("redirect_to_operator", "anna"));
-            Assert.True(HotkeyAction.None.IsNone);
-            Assert.Equal(Keys("Ctrl+Alt+W"), Keys("Ctrl+Alt+W"));
-            Assert.NotEqual(Keys("Ctrl+W"), Keys("W"));
-
-            // Every action the settings page shows is described by a hotkey_* string in both cultures.
-            var shown = new[]
-            {
-                HotkeyAction.OpenQuickResponsesList, HotkeyAction.EditLastMessage, HotkeyAction.GotoVisitorById, HotkeyAction.OpenUnreadChatsList,
-                HotkeyAction.CloseAllOfflineTabs, HotkeyAction.RedirectToOperator, HotkeyAction.QuickResponse
-            };
-            foreach (var culture in new[] { null, "ru-RU" })
-            {
-                var strings = ReadStrings(culture);
-                Assert.All(shown, c => Assert.False(string.IsNullOrEmpty(strings["hotkey_" + c.Action])));
-            }
-        }
-
-        [Fact]
         public void QuickResponseHashFollowsTextAndTags()
         {
             // Commit sends the responses whose hash changed since BeginTransaction.

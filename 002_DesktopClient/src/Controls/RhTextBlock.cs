@@ -576,6 +576,10 @@ namespace DesktopClient.Controls
 				var part = enabledParts.First();
 				switch (part.Key)
 				{
+					case ActionAreaPlace.CobrowseIcon:
+						ToolTip = new LimitedFeatureTooltipConverter("txt_OpenCobrowse").Convert(App.Features.Cobrowse.IsEnabled, null, null, null);
+						break;
+
 					case ActionAreaPlace.Visits:
 						ToolTip = GetString.Get("prop_Visits");
 						break;

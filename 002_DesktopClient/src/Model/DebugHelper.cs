@@ -214,7 +214,7 @@ namespace DesktopClient.Model
             App.UI.SetHotKey("message", () =>
                 {
                     // The text is passed unchanged along with the "default" key.
-                    App.Notifications.Add("Âíèìàíèå! Óïðîùåííàÿ âåðñèÿ îêíà ïîñåòèòåëåé äîñòóïíà â íàñòðîéêàõ ïðîãðàììû. Ïîêàçàòü >>", "default");
+                    App.Notifications.Add("Внимание! Упрощенная версия окна посетителей доступна в настройках программы. Показать >>", "default");
                 });
 
             App.UI.SetHotKey(Key.F3, () =>

@@ -1591,6 +1591,9 @@ namespace DesktopClient.Model
             if (text.Length == 0)
                 return;
 
+            if (!App.Features.Invitation.IsEnabled)
+                return;
+
             _invitation = SendMessage<Invitation>(text);
             InviteState = InviteState.Received;
             BlockProperty("InviteState", 4);

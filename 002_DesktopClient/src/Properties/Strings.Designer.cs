@@ -131,6 +131,12 @@ namespace DesktopClient.Properties {
             }
         }
 
+        internal static string hotkey_open_closed_tab {
+            get {
+                return ResourceManager.GetString("hotkey_open_closed_tab", resourceCulture);
+            }
+        }
+
         internal static string hotkey_open_list_of_unread_chats {
             get {
                 return ResourceManager.GetString("hotkey_open_list_of_unread_chats", resourceCulture);

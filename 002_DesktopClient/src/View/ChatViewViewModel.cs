@@ -156,7 +156,7 @@ namespace DesktopClient.View
 				{
 					Log.Warning(ex, "ChatViewViewModel", "Error while handling quick response " + param);
 				}
-			}, () => Visitor.CanSendMessage);
+			}, () => Visitor.CanSendMessage && App.Features.QuickResponse.IsEnabled);
 		}
 
 		private void RedirectToOperator(string operatorLogin)
@@ -234,7 +234,7 @@ namespace DesktopClient.View
 				// watching before.
 				App.Supervising.SendUnscription(Visitor.Id, Visitor.PreviousOperator);
 			}
-			else if (Visitor.IsSupervising)
+			else if (Visitor.IsSupervising && App.Features.Supervisor.IsEnabled)
 			{
 				App.Supervising.SendSubscription(Visitor.Id, Visitor.CurrentOperator);
 			}
@@ -391,6 +391,11 @@ namespace DesktopClient.View
 
 		private void DoSendInvitation()
 		{
+			if (!App.Features.Invitation.IsEnabled)
+			{
+				return;
+			}
+
 			if (string.IsNullOrWhiteSpace(Message.Value))
 			{
 				return;
@@ -632,6 +637,7 @@ namespace DesktopClient.View
 		{
 			get { return new RelayCommand(() =>
 			{
+				if (!App.Features.QuickResponse.IsEnabled) return;
 				UpdateSuggestions();
 				View.FocusOnTextBox();
 			}); }
@@ -716,6 +722,11 @@ namespace DesktopClient.View
 
 		private void FileTransfer()
 		{
+			if (!App.Features.FileTransfer.IsEnabled)
+			{
+				return;
+			}
+
 			var dialog = new Microsoft.Win32.OpenFileDialog();
 			
 			if (dialog.ShowDialog() != true)
@@ -730,6 +741,11 @@ namespace DesktopClient.View
 
 		private void SeizeVisitor()
 		{
+			if (!App.Features.SeizeVisitor.IsEnabled)
+			{
+				return;
+			}
+
 			SeizingInProgress.Value = true;
 			// The flag stays set until the seize callback arrives, whatever its result.
 			Visitor.Seize(ok => SeizingInProgress.Value = false);

@@ -242,6 +242,7 @@ namespace DesktopClient.View
                 _web.ConsoleMessage += AddConsoleMessage;
                 _web.Visitor = Visitor;
                 _web.ZoomChanged = zoom_Changed;
+                _web.PreviewKeyUp += OnWebOnPreviewKeyUp;
                 IsSelectedUpdated();
             }
 

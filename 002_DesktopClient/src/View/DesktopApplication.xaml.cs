@@ -118,6 +118,7 @@ namespace DesktopClient.View
 				App.Settings.SortingEnabled = true;
 
 				SetLanguage();
+				App.Browser.InitializeWebbrowser();
 
 				System.Windows.Forms.Application.EnableVisualStyles();
 				// The app must stay alive while only the login window, on its own thread, is open.

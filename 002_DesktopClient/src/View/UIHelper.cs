@@ -215,7 +215,8 @@ namespace DesktopClient.View
         {
             if (visitor == null || MainWindow == null) return null;
             var chat = App.Router.OpenChat(visitor);
-            MainWindow.tabLayout.OpenChat(chat, activate, cobrowse);
+            // Cobrowse is a licensed feature: without it the chat opens on its dialog.
+            MainWindow.tabLayout.OpenChat(chat, activate, cobrowse && App.Features.Cobrowse.IsEnabled);
             return chat;
         }
 

@@ -184,7 +184,7 @@ namespace DesktopClient.XMPP
 
                     try
                     {
-                        App.Provider.InitializeSession((s, success) => OnInitialized(s, success, false));
+                        App.Provider.InitializeSession((s, success) => OnInitialized(s, success, true));
                     }
                     catch (TimeoutException ex)
                     {
@@ -239,7 +239,9 @@ namespace DesktopClient.XMPP
             timer.Tick += (_, __) =>
                 {
                     var idle = Utils.GetIdleTime() >= TimeSpan.FromMinutes(App.Settings.AutoAwayInterval);
-                    if (_autoState == null && idle && App.Settings.AutoAwayEnabled && State == OnlineState.Online)
+                    // Away is a licensed feature; going offline is not.
+                    if (_autoState == null && idle && App.Settings.AutoAwayEnabled && State == OnlineState.Online
+                        && (App.Settings.AutoOfflineEnabled || App.Features.Away.IsEnabled))
                     {
                         Log.Information("ConnectionHelper", "Automatic away, offline: " + App.Settings.AutoOfflineEnabled);
                         _autoState = App.Settings.AutoOfflineEnabled ? OnlineState.Offline : OnlineState.Away;

@@ -185,7 +185,11 @@ namespace DesktopClient.Views.Controls.MainLayout
         {
             get
             {
-                return new RelayCommand(() => App.Connection.GoAway());
+                return new RelayCommand(() =>
+                {
+                    if (!App.Features.Away.IsEnabled) return;
+                    App.Connection.GoAway();
+                });
             }
         }
 
