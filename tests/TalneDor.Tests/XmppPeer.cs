@@ -9,6 +9,7 @@ using System.Security;
 using System.Text;
 using System.Threading;
 using System.Xml;
+using Coversant.SoapBox.Core;
 
 namespace TalneDor.Tests
 {
@@ -126,7 +127,7 @@ namespace TalneDor.Tests
                 if (ProxyAnswer != null && !ReadProxyRequest(stream))
                     return;
                 var reader = OpenStream(stream, "<mechanisms xmlns='urn:ietf:params:xml:ns:xmpp-sasl'><mechanism>PLAIN</mechanism></mechanisms>");
-                var auth = ReadStanza(reader);
+                var auth = reader.ReadStanza();
                 var parts = Encoding.UTF8.GetString(Convert.FromBase64String(auth.InnerText)).Split('\0');
                 if (parts[2] != Password)
                 {
@@ -137,13 +138,14 @@ namespace TalneDor.Tests
                 reader = OpenStream(stream, "<bind xmlns='urn:ietf:params:xml:ns:xmpp-bind'/><session xmlns='urn:ietf:params:xml:ns:xmpp-session'/>");
                 _client = client;
                 _stream = stream;
-                XmlElement stanza;
-                while ((stanza = ReadStanza(reader)) != null)
-                    Answer(stanza, parts[1]);
+                XmlDocument stanza;
+                while ((stanza = reader.ReadStanza()) != null)
+                    Answer(stanza.DocumentElement, parts[1]);
             }
             catch (IOException) { }
             catch (ObjectDisposedException) { }
             catch (XmlException) { }
+            catch (Coversant.SoapBox.Base.StreamException) { }
             finally
             {
                 client.Close();
@@ -199,55 +201,13 @@ namespace TalneDor.Tests
         /// <summary>
         /// Reads the client's stream header and answers with ours and the features.
         /// </summary>
-        private XmlReader OpenStream(Stream stream, string features)
+        private StanzaReader OpenStream(Stream stream, string features)
         {
-            var reader = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
-            while (reader.Read() && !(reader.NodeType == XmlNodeType.Element && reader.LocalName == "stream"))
-            {
-            }
+            var reader = new StanzaReader(stream);
+            reader.ReadStreamHeader();
             Write(stream, "<?xml version='1.0'?><stream:stream xmlns='jabber:client' xmlns:stream='http://etherx.jabber.org/streams' from='" + Domain
                   + "' id='" + Guid.NewGuid().ToString("N") + "' version='1.0'><stream:features>" + features + "</stream:features>");
             return reader;
-        }
-
-        /// <summary>
-        /// The next stanza, built node by node, so it is handed on as soon as its end tag arrives;
-        /// null when the client closed the stream.
-        /// </summary>
-        private static XmlElement ReadStanza(XmlReader reader)
-        {
-            var document = new XmlDocument();
-            XmlNode parent = document;
-            while (reader.Read())
-            {
-                switch (reader.NodeType)
-                {
-                    case XmlNodeType.Element:
-                        var element = document.CreateElement(reader.Prefix, reader.LocalName, reader.NamespaceURI);
-                        var empty = reader.IsEmptyElement;
-                        while (reader.MoveToNextAttribute())
-                            element.SetAttribute(reader.LocalName, reader.NamespaceURI, reader.Value);
-                        parent.AppendChild(element);
-                        if (!empty)
-                            parent = element;
-                        else if (parent == document)
-                            return element;
-                        break;
-                    case XmlNodeType.EndElement:
-                        if (parent == document)
-                            return null;
-                        parent = parent.ParentNode;
-                        if (parent == document)
-                            return document.DocumentElement;
-                        break;
-                    case XmlNodeType.Text:
-                    case XmlNodeType.CDATA:
-                        if (parent != document)
-                            parent.AppendChild(document.CreateTextNode(reader.Value));
-                        break;
-                }
-            }
-            return null;
         }
 
         private void Write(string xml)
