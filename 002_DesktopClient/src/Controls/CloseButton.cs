@@ -26,9 +26,10 @@ namespace DesktopClient.Controls
         {
             // With ClickOnMouseDown set, OnClick runs directly and the base mouse-down handling is
             // skipped, so the button neither captures the mouse nor waits for the release.
-            if(ClickOnMouseDown)
+            if(ClickOnMouseDown && e.ChangedButton == MouseButton.Left)
             {
                 OnClick();
+                e.Handled = true;
             }
             else
             {
