@@ -178,6 +178,8 @@ namespace DesktopClient.Controls
                     return;
                 }
                 _alreadyHighlighted.Add(new WeakReference(QuickResponse));
+                _oldText = QuickResponse.Text;
+                _oldHotkey = App.Hotkeys.Get(_hotkeyAction);
                 EditMode = QuickResponseEditMode.Edit;
                 _txtText.Focus();
                 _txtText.SelectAll();
