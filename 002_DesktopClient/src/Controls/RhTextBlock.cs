@@ -44,7 +44,6 @@ namespace DesktopClient.Controls
 			}
 
 			_areas[ActionAreaPlace.Name].IsEnabled = true;
-			_areas[ActionAreaPlace.CobrowseIcon].IsEnabled = true;
 			_areas[ActionAreaPlace.CopyReferrer].IsEnabled = true;
 			_areas[ActionAreaPlace.CopyUrl].IsEnabled = true;
 			_areas[ActionAreaPlace.Url].IsEnabled = true;
@@ -251,6 +250,7 @@ namespace DesktopClient.Controls
 			// Cobrowse is offered only for visitors who are online, and for busy visitors only if
 			// the operator may open other operators' chats.
 			_areas[ActionAreaPlace.CobrowseIcon].IsAction = visitor.ChatState != VisitorState.Offline && (visitor.ChatState != VisitorState.Busy || App.Permissions.CanOpenChatsOfOtherOperators);
+			_areas[ActionAreaPlace.CobrowseIcon].IsEnabled = _areas[ActionAreaPlace.CobrowseIcon].IsAction;
 			if (_areas[ActionAreaPlace.CobrowseIcon].IsAction)
 				DrawImage(context, ref left, "Visitors/cobrowse_icon", 1);
 			else
