@@ -67,6 +67,7 @@ namespace DesktopClient.Controls
 
             if (QuickResponse != null)
                 Subscribe(QuickResponse);
+            UpdateButtonsVisibility();
         }
 
         public QuickResponse QuickResponse
