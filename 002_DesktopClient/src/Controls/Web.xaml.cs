@@ -321,6 +321,10 @@ namespace DesktopClient.Controls {
                 urlString = e.Arguments[0].ToString();
                 cookies = e.Arguments.Length > 1 ? (string) e.Arguments[1] ?? "" : "";
                 uri = new Uri(urlString);
+                if ((uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps) || uri.IsLoopback) {
+                    Log.Information("Web", "Stylesheet address not allowed: " + urlString);
+                    return;
+                }
 
                 var webc = App.Connection.CreateWebClient();
                 webc.Headers.Add("User-Agent", "Mozilla/5.0 (Windows NT 6.3; WOW64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/34.0.1847.131 Safari/537.36");
