@@ -20,6 +20,10 @@ namespace DesktopClient.Logic
            = DependencyProperty.RegisterAttached("DropCommand", typeof(ICommand), typeof(DragDropCommands),
                new PropertyMetadata(DropCommandCallback));
 
+        static readonly DependencyProperty DropHandlerAddedProperty
+           = DependencyProperty.RegisterAttached("DropHandlerAdded", typeof(bool), typeof(DragDropCommands),
+               new PropertyMetadata(false));
+
         static void DropCommandCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             UIElement uie = d as UIElement;
@@ -27,15 +31,17 @@ namespace DesktopClient.Logic
             if (uie == null) return;
 
             uie.AllowDrop = true;
+            if ((bool)uie.GetValue(DropHandlerAddedProperty)) return;
             // The weak listener keeps the element's handler from holding a strong reference to the
             // shared instance.
             WeakEventListener<DragDropCommands, UIElement, DragEventArgs> weakEventListener = new WeakEventListener<DragDropCommands, UIElement, DragEventArgs>(Instance, uie);
             weakEventListener.OnEventAction = (i, s, args) => i.OnDrop(s, args);
 
             // handledEventsToo makes the command fire even when a child control has already
-            // handled the drop. The handler is added each time the property changes, so setting
-            // the property repeatedly adds more than one handler.
+            // handled the drop. The handler is added only the first time the property is set on
+            // an element.
             uie.AddHandler(UIElement.DropEvent, new DragEventHandler(weakEventListener.OnEvent), handledEventsToo: true);
+            uie.SetValue(DropHandlerAddedProperty, true);
         }
 
         void OnDrop(object sender, DragEventArgs e)
