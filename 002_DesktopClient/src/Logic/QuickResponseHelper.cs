@@ -151,7 +151,15 @@ namespace DesktopClient.Logic
 									Items.Add(item);
 								}
 
+								var serverCount = Items.Count;
 								LoadOldQuickResponses();
+
+								// Migrated legacy responses are pushed to the server together with
+								// the loaded ones, since the settings will not provide them again.
+								if (Items.Count > serverCount)
+								{
+									CommitAll();
+								}
 
 								// Samples are created only when neither the server nor the legacy
 								// settings gave any response, and CommitAll then pushes all of
