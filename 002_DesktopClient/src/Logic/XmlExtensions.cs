@@ -92,16 +92,15 @@ namespace DesktopClient.Logic
         /// </summary>
         public static TimeSpan GetTagTimeSpan(this XmlElement element, string tag, int defaultValue = 0)
         {
-            // The unit differs by branch. The tag is read as seconds with zero as fallback, while
-            // defaultValue is used as minutes and only when the element is null. For example, 5
-            // gives five minutes, not five seconds.
+            // The tag is read as seconds, and defaultValue, also in seconds, is used when the
+            // element is null or the tag is missing or bad.
             if (element != null)
             {
-                return TimeSpan.FromSeconds(GetTagInt(element, tag, 0));
+                return TimeSpan.FromSeconds(GetTagInt(element, tag, defaultValue));
             }
 
 
-            return TimeSpan.FromMinutes(defaultValue);
+            return TimeSpan.FromSeconds(defaultValue);
         }
 
         /// <summary>
