@@ -60,7 +60,7 @@ namespace DesktopClient.Model
 
 			// Values with no space and more than 50 characters are shown as the engine name, such
 			// as "yandex".
-			if (IsEncrypted(keywords))
+			if (IsEncrypted(HttpUtility.UrlDecode(keywords)))
 				keywords = engine.Url;
 
 			return TextWithIcon.Get(HttpUtility.UrlDecode(keywords), "/Media/Images/Search/" + engine.Icon);
