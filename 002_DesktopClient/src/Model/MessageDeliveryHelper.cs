@@ -41,7 +41,7 @@ namespace DesktopClient.Model
         public void Register(BaseNotification notification, RhMessage message, Action<bool, BaseNotification> deliveryCallback, Action<RhMessage> resendCallback)
         {
             // Messages are keyed by ID, so an empty ID is replaced with Mid. Registering the same
-            // ID again overwrites the entry, but the earlier item's timers keep running.
+            // ID again overwrites the entry and stops the earlier item's timers.
             if (string.IsNullOrEmpty(message.ID))
             {
                 message.ID = message.Mid.ToString();
@@ -58,6 +58,18 @@ namespace DesktopClient.Model
 
             lock (_items)
             {
+                Item previous;
+                if (_items.TryGetValue(message.ID, out previous) && previous != null)
+                {
+                    if (previous.timer != null)
+                    {
+                        previous.timer.Stop();
+                    }
+                    if (previous.ResendTimer != null)
+                    {
+                        previous.ResendTimer.Stop();
+                    }
+                }
                 _items[message.ID] = item;
             }
 
