@@ -43,6 +43,16 @@ namespace DesktopClient.Model
                 item.PropertyChanged += InnerObjectPropertyChanged;
         }
 
+        protected override void SetItem(int index, T item)
+        {
+            var oldItem = this[index];
+            if (!ReferenceEquals(oldItem, null))
+                oldItem.PropertyChanged -= InnerObjectPropertyChanged;
+            base.SetItem(index, item);
+            if (!ReferenceEquals(item, null))
+                item.PropertyChanged += InnerObjectPropertyChanged;
+        }
+
         protected override void RemoveItem(int index)
         {
             // The item is fetched before base.RemoveItem, because afterwards the index points at a
