@@ -121,6 +121,7 @@ namespace DesktopClient.Model
                     return;
                 _status = value;
                 OnPropertyChanged("Status");
+                OnPropertyChanged("Image");
             }
         }
 
