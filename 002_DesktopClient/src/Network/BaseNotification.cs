@@ -201,9 +201,9 @@ namespace DesktopClient.Network {
 			if (obj is Typing)
 				return -1;
 
-			// Invitations go before user messages only when the other message is not over an hour
-			// later than this one.
-			if ((b.TimeStamp - TimeStamp).TotalHours < 1) {
+			// Invitations go before user messages only when the two messages are not over an hour
+			// apart.
+			if (Math.Abs((b.TimeStamp - TimeStamp).TotalHours) < 1) {
 				// Invitation goes before user messages
                 if (!(b is Invitation && this is Invitation))
                 {
