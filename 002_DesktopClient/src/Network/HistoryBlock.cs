@@ -103,6 +103,7 @@ namespace DesktopClient.Network
                 Enabled7    = historyLimit < 7;
                 Enabled30   = historyLimit < 30;
                 Enabled180  = historyLimit < 180;
+                Enabled999  = historyLimit < 999;
             }
 
             // Only ever collapses here. Becoming visible is left to UpdateFirstMessageDate, so
