@@ -59,8 +59,12 @@ namespace Awesomium.Core
         {
         }
 
-        /// <summary>Nothing disposes a session of the stand-in, so this stays false.</summary>
         public bool IsDisposed { get; private set; }
+
+        public void Dispose()
+        {
+            IsDisposed = true;
+        }
     }
 
     public static class WebCore

@@ -483,6 +483,11 @@ namespace DesktopClient.View
                 DependencyPropertyDescriptor.FromProperty(IsVisibleProperty, typeof(UserControl)).RemoveValueChanged(this, OnVisibilityChanged);
                 App.Visitors.CurrentVisitorChanged -= CurrentVisitorChanged;
                 ClearWebControl();
+                if (_session != null && !_session.IsDisposed)
+                {
+                    _session.Dispose();
+                }
+                _session = null;
             }
             catch (Exception e)
             {
