@@ -35,7 +35,7 @@ namespace DesktopClient.View
       {
         case NotifyCollectionChangedAction.Add:
 
-          this.AddItems(e.NewItems.OfType<T>(), true);
+          this.AddItems(e.NewItems.OfType<T>(), false);
           break;
 
         case NotifyCollectionChangedAction.Remove:
@@ -45,9 +45,10 @@ namespace DesktopClient.View
 
         case NotifyCollectionChangedAction.Reset:
 
-          // Reset arrives after the source is already emptied or replaced, so items no longer in
-          // the source keep their shown flags and subscriptions here.
-          this.RemoveItems(_source, false);
+          // Reset arrives after the source is already emptied or replaced, so the shown items are
+          // removed from this list; hidden items no longer in the source keep their shown flags and
+          // subscriptions here.
+          this.RemoveItems(this.Items.ToList(), false);
           this.AddItems(_source, false);
 
           if(CollectionChanged != null)
@@ -227,7 +228,7 @@ namespace DesktopClient.View
 
       if(invokeCollectionChangedEvent && CollectionChanged != null)
       {
-        _collectionChanged(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, items));
+        _collectionChanged(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
       }
     }
 
