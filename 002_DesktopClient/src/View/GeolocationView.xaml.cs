@@ -11,11 +11,12 @@ namespace DesktopClient.View
     public partial class GeolocationView : UserControl
     {
         /// <summary>
-        /// The constructor body is empty, so nothing from GeolocationView.xaml, including the web
-        /// control, is set up here.
+        /// The constructor loads the content of GeolocationView.xaml, including the web
+        /// control.
         /// </summary>
         public GeolocationView()
         {
+            InitializeComponent();
         }
     }
 }
