@@ -140,14 +140,16 @@ namespace DesktopClient.View
                                                  // Cleared before DialogResult closes the window, so
                                                  // a later Show does not report an improper close.
                                                  _instance = null;
-                                                 _callback(false);
+                                                 if (_callback != null)
+                                                     _callback(false);
                                                  DialogResult = false;
                                                  return;
                                              }
                                              Status = "[OnCloseWindow] calling callback";
                                              // The callback runs first. The window then stays open
                                              // until the main window signals it has loaded.
-                                             _callback(true);
+                                             if (_callback != null)
+                                                 _callback(true);
 
                                              var timer = new DispatcherTimer
                                                          {
