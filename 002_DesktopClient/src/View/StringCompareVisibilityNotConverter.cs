@@ -14,12 +14,12 @@ namespace DesktopClient.View
         }
 
         /// <summary>
-        /// Visible only when the value's text equals Parameter, case-sensitive. Any other text
-        /// collapses the element.
+        /// Collapsed only when the value's text equals Parameter, case-sensitive. Any other text
+        /// shows the element.
         /// </summary>
         protected override Visibility Convert(object value)
         {
-            return (value.ToString() != Parameter) ? Visibility.Collapsed : Visibility.Visible;
+            return (value.ToString() != Parameter) ? Visibility.Visible : Visibility.Collapsed;
         }
     }
 }
