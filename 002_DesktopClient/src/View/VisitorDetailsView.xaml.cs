@@ -67,6 +67,9 @@ namespace DesktopClient.View
             var visitor = DataContext as Visitor;
             if (visitor == null) return;
 
+            grid.Children.Clear();
+            grid.RowDefinitions.Clear();
+
             // The selectors are static and shared by every presenter. They must be set before any
             // presenter is constructed, because each constructor reads them once.
             VisitorPropertyValuePresenter._templateSelector = (DataTemplateSelector)FindResource("templateSelector");
