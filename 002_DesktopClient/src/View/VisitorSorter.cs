@@ -56,7 +56,7 @@ namespace DesktopClient.View
 			}
 
 			if (v2 == null) return 1;
-			if (visitor1.Id == null) return -1;
+			if ((visitor1.Id == null) != (visitor2.Id == null)) return visitor1.Id == null ? -1 : 1;
 
 			if (!SortingEnabled)
 			{
