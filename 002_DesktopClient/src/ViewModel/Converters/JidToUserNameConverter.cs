@@ -27,7 +27,7 @@ namespace DesktopClient.ViewModel.Converters
                 if (!string.IsNullOrEmpty(jid.OperatorName)) return jid.OperatorName;
 
                 // getting operator-name by login from ID
-                var login = from.Substring(0, from.IndexOf('@'));
+                var login = from.IndexOf('@') >= 0 ? from.Substring(0, from.IndexOf('@')) : from;
                 var name = Model.App.Operators.GetNameByLogin(login);
                 if (!string.IsNullOrEmpty(name)) return name;
 
