@@ -79,6 +79,10 @@ namespace DesktopClient.Views.Controls.ChatTab
 				PreviewMouseDownEvent,
 				new MouseButtonEventHandler((s, e) =>
 				{
+					if (Visitor == null || Visitor.Chat == null)
+					{
+						return;
+					}
 					Visitor.Chat.ChatState.OnMessageRead();               
 				}),
 				handledEventsToo: true);
