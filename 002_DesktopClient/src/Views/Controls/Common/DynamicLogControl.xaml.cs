@@ -33,7 +33,10 @@ namespace DesktopClient.Views.Controls.Common
 
             cmdClipboard.Click += (s, e) =>
             {
-                Clipboard.SetText(Log.AsText());
+                if (Log != null)
+                {
+                    Clipboard.SetText(Log.AsText());
+                }
             };
 
             cmdSaveToFile.Click += (s, e) =>
@@ -44,6 +47,11 @@ namespace DesktopClient.Views.Controls.Common
 
         void SaveToFile()
         {
+            if (Log == null)
+            {
+                return;
+            }
+
             var saveFileDialog = new System.Windows.Forms.SaveFileDialog();
             if (saveFileDialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
             {
