@@ -230,7 +230,8 @@ namespace DesktopClient.Views.Controls.MainLayout
             // Accepts "host" or "host:port". For example, "xmpp.talnedor.example:5223" gives port
             // 5223; with no colon, App.Settings.DefaultPort is used.
             var serverPort = txtServer.Text.Split(':');
-            int port = serverPort.Length > 1 ? int.Parse(serverPort[1]) : App.Settings.DefaultPort;
+            int port;
+            if (serverPort.Length < 2 || !int.TryParse(serverPort[1], out port)) port = App.Settings.DefaultPort;
 
             string server = serverPort[0];
             // An empty or stock host is replaced by the production or test host, depending on the
