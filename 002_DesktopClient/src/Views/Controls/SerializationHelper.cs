@@ -143,16 +143,22 @@ namespace DesktopClient.Views.Controls
 
     public void SerializeToFile<T>(string filename, T obj, bool json = false)
     {
-      using (FileStream fs = File.Open(filename, FileMode.Create)) {
+      byte[] data;
+      using (var ms = new MemoryStream()) {
         try {
           XmlObjectSerializer serializer = json ?
             (XmlObjectSerializer)new DataContractJsonSerializer(typeof(T)) :
             (XmlObjectSerializer)new DataContractSerializer(typeof(T));
-          serializer.WriteObject(fs, obj);
+          serializer.WriteObject(ms, obj);
+          data = ms.ToArray();
         }
         catch (Exception error) {
           Log.Warning(error, "SerializeprinoZa", "Cannot serialize object of type " + typeof(T));
+          return;
         }
+      }
+      using (FileStream fs = File.Open(filename, FileMode.Create)) {
+        fs.Write(data, 0, data.Length);
       }
     }
 
