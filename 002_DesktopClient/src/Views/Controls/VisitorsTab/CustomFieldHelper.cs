@@ -28,6 +28,7 @@ namespace DesktopClient.Views.Controls.VisitorsTab
 		protected CustomFieldHelper()
 		{
 			Items = GetCustomColumns();
+			_columnCache.UnionWith(Items.Select(c => c.Name));
 			DynamicItems = new ObservableCollection<CustomColumn>(Items);
 		}
 
