@@ -50,7 +50,7 @@ namespace DesktopClient.Views.Dialogs
             }
 
             window = new TalneDorWindow();
-            window.Closed += (s, e) => callback();
+            window.IsVisibleChanged += (s, e) => { if (!(bool)e.NewValue) callback(); };
             window.Show();
         }
         private void Reopen()
