@@ -176,6 +176,28 @@ namespace TalneDor.Tests
         }
 
         [Fact]
+        public void ConnectionProbeCountsAServerThatNeverAnswersAsUnavailable()
+        {
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            try
+            {
+                var config = new ConnectionConfig { Server = "127.0.0.1", Port = ((IPEndPoint)silent.LocalEndpoint).Port };
+                bool? result = null;
+                using (var done = new ManualResetEventSlim())
+                {
+                    config.CheckConnection(ok => { result = ok; done.Set(); });
+                    Assert.True(done.Wait(XmppPeer.SafetyTimeout), "the probe still waits for an answer");
+                }
+                Assert.False(result);
+            }
+            finally
+            {
+                silent.Stop();
+            }
+        }
+
+        [Fact]
         public void LoginGoesThroughTheHttpsProxyAndTellsItsRefusal()
         {
             try

@@ -171,6 +171,7 @@ namespace DesktopClient.XMPP
                 {
                     using (var client = new TcpClient())
                     {
+                        client.ReceiveTimeout = (int)TimeSpan.FromSeconds(3).TotalMilliseconds;
                         client.Connect(Server, Port);
                         var stream = client.GetStream();
                         var send = Encoding.UTF8.GetBytes(
