@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
@@ -989,10 +990,8 @@ namespace DesktopClient.XMPP
                 var response = "";
                 if (ex.Response != null)
                 {
-                    var stream = ex.Response.GetResponseStream();
-                    var buffer = new byte[stream.Length];
-                    stream.Read(buffer, 0, (int) stream.Length);
-                    response = Encoding.UTF8.GetString(buffer);
+                    using (var reader = new StreamReader(ex.Response.GetResponseStream(), Encoding.UTF8))
+                        response = reader.ReadToEnd();
                 }
 
                 ExceptionManager.Error(ex, "ConnectionHelper", "/nx/service/username failed with " + response);
