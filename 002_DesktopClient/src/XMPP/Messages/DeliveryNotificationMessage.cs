@@ -87,9 +87,9 @@ namespace DesktopClient.XMPP.Messages
                 var message = this.MessageElement(properties);
 
                 // Builds the received element with the id of the message being confirmed.
-                var msgstatus = message.OwnerDocument.CreateElement("received");
-                // The namespace is set as an attribute, so the element name itself carries no
-                // namespace.
+                var msgstatus = message.OwnerDocument.CreateElement("received", "urn:xmpp:receipts");
+                // The element is created in the receipts namespace, and the attribute below
+                // declares the same namespace.
                 msgstatus.SetAttribute("xmlns", "urn:xmpp:receipts");
                 msgstatus.SetAttribute("id", TargetMessageId);
                 message.AppendChild(msgstatus);
