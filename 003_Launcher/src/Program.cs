@@ -65,7 +65,8 @@ namespace Launcher
         {
             var epPath = Path.Combine(baseDir, "entrypoint");
             // Trim drops a trailing newline left in the settings file.
-            return (File.Exists(epPath) ? File.ReadAllText(epPath) : "TalneDor").Trim();
+            var ep = File.Exists(epPath) ? File.ReadAllText(epPath).Trim() : "";
+            return ep.Length > 0 ? ep : "TalneDor";
         }
 
         static void note(int f, int x = 1)

@@ -80,6 +80,16 @@ namespace TalneDor.Tests
         }
 
         [Fact]
+        public void AnEmptyEntrypointStartsTalneDor()
+        {
+            File.WriteAllText(Path.Combine(_base, "entrypoint"), "\r\n");
+            AddProgram("1.0", "TalneDor");
+
+            Assert.Equal(0, RunLauncher());
+            Assert.True(Started("1.0"));
+        }
+
+        [Fact]
         public void FailsWhenNoVersionHoldsTheEntryPoint()
         {
             AddProgram("1.0", "Other");
