@@ -25,14 +25,18 @@ namespace WeltaTra
 
 				while ((entry = zipInputStream.GetNextEntry()) != null)
 				{
-					var filepath = Path.Combine(target, entry.Name);
+					var filepath = Path.GetFullPath(Path.Combine(target, entry.Name));
+					if (!filepath.StartsWith(target.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+					{
+						continue;
+					}
 					var directory = Path.GetDirectoryName(filepath);
 
-					if (entry.IsDirectory && !String.IsNullOrEmpty(directory) && !Directory.Exists(directory))
+					if (!String.IsNullOrEmpty(directory) && !Directory.Exists(directory))
 					{
 						Directory.CreateDirectory(directory);
 					}
-					else
+					if (!entry.IsDirectory)
 					{
 						var data = new byte[2048];
 						using (var fileStream = File.Create(filepath))

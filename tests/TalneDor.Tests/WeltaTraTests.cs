@@ -53,7 +53,7 @@ namespace TalneDor.Tests
             try { Directory.Delete(_root, true); } catch (IOException) { }
         }
 
-        /// <summary>A zip with a directory entry before each folder's files, as zip tools write it.</summary>
+        /// <summary>A zip of the given entries; a name ending in "/" is a directory entry.</summary>
         private static void WriteZip(string path, params string[] namesAndTexts)
         {
             using (var zip = new ZipOutputStream(File.Create(path)))
@@ -131,7 +131,7 @@ namespace TalneDor.Tests
         {
             Directory.CreateDirectory(Path.Combine(_updates, "beta"));
             WriteZip(Path.Combine(_updates, "beta", "4.1.2-4.2.zip"), "TalneDor.exe", "client 4.2", "Plugins/", "", "Plugins/Macros/", "", "Plugins/Macros/start.py", "macro");
-            WriteZip(Path.Combine(_updates, "beta", "4.2-4.3.zip"), "TalneDor.exe", "client 4.3");
+            WriteZip(Path.Combine(_updates, "beta", "4.2-4.3.zip"), "TalneDor.exe", "client 4.3", "Docs/notes.txt", "notes");
             WriteZip(Path.Combine(_updates, "4.1.2-5.0.zip"), "TalneDor.exe", "release channel");
 
             RunService("beta");
@@ -140,6 +140,7 @@ namespace TalneDor.Tests
             Assert.True(WaitFor(() => File.Exists(Path.Combine(updated, "TalneDor.exe"))), EventLog());
             Assert.Equal("client 4.3", File.ReadAllText(Path.Combine(updated, "TalneDor.exe")));
             Assert.Equal("macro", File.ReadAllText(Path.Combine(updated, "Plugins", "Macros", "start.py")));
+            Assert.Equal("notes", File.ReadAllText(Path.Combine(updated, "Docs", "notes.txt")));
             Assert.Equal("kept", File.ReadAllText(Path.Combine(updated, "readme.txt")));
             Assert.True(File.Exists(Path.Combine(updated, "WeltaTra.exe")));
             Assert.Equal(File.ReadAllBytes(Path.Combine(_base, "4.1.2", "TalneDorLauncher.exe")), File.ReadAllBytes(Path.Combine(_base, "TalneDor.exe")));
