@@ -52,6 +52,12 @@ namespace ServiceController
             return System.IO.Path.GetFullPath(new Uri(path).LocalPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).ToUpperInvariant();
         }
 
+        private static bool IsUnderBase(string path, string basePath)
+        {
+            return path == basePath
+                || path.StartsWith(basePath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal);
+        }
+
         private void StopServices(string dir)
         {
             var basePath = NormalizePath(dir);
@@ -67,7 +73,7 @@ namespace ServiceController
             var updaters = System.ServiceProcess.ServiceController.GetServices()
                 .Where(c => c.ServiceName.StartsWith(UpdaterName))
                 .Select(c => new { Name = c.ServiceName, Path = NormalizePath(WeltaTra.ServiceInstaller.GetServicePath(c.ServiceName)) })
-                .Where(c => c.Path.StartsWith(basePath))
+                .Where(c => IsUnderBase(c.Path, basePath))
                 .ToList();
 
             // stop and uninstall updaters
@@ -108,7 +114,7 @@ namespace ServiceController
                         continue;
                     }
                     var path = NormalizePath(System.IO.Path.GetDirectoryName(process.MainModule.FileName));
-                    if (path.StartsWith(basePath))
+                    if (IsUnderBase(path, basePath))
                     {
                         process.Kill();
                     }
