@@ -266,7 +266,7 @@ namespace DesktopClient.XMPP.Messages
                     bool localRequestExists = (message["request"] != null && message["request"].NamespaceURI == "urn:xmpp:receipts");
                     if (!localRequestExists)
                     {
-                        var request = message.OwnerDocument.CreateElement("request");
+                        var request = message.OwnerDocument.CreateElement("request", "urn:xmpp:receipts");
                         request.SetAttribute("id", Mid.ToString());
                         request.SetAttribute("xmlns", "urn:xmpp:receipts");
 
@@ -281,7 +281,7 @@ namespace DesktopClient.XMPP.Messages
                     bool localReplaceExists = (message["replace"] != null && message["replace"].NamespaceURI == "urn:xmpp:message-correct:0");
                     if (!localReplaceExists)
                     {
-                        var replacePost = message.OwnerDocument.CreateElement("replace");
+                        var replacePost = message.OwnerDocument.CreateElement("replace", "urn:xmpp:message-correct:0");
                         replacePost.SetAttribute("id", ReplaceMessage);
                         replacePost.SetAttribute("xmlns", "urn:xmpp:message-correct:0");
 
