@@ -1,5 +1,5 @@
 // Stand-in for Awesomium.Core, the engine side of the Awesomium browser (it can't be had): the
-// types that DesktopClient's Web control, CobrowseView, TalneDorWindow and BrowseprinoZa use.
+// types that DesktopClient's Web control, CobrowseView, TalneDorWindow and BrowserHelper use.
 // There is no browser engine behind them: WebCore only records that it was initialized, sessions
 // hold nothing, and no page ever loads, so no script runs and the events below are never raised.
 using System;

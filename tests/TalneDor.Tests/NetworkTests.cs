@@ -93,7 +93,7 @@ namespace TalneDor.Tests
 
         /// <summary>
         /// Logs in as the login window does, the operator having been online last time. For a
-        /// success Login ends with App.Operators.Refresh, whose OperatoprinoZa holds WPF types: under
+        /// success Login ends with App.Operators.Refresh, whose OperatorHelper holds WPF types: under
         /// Mono that last step throws, after the session is made.
         /// </summary>
         private LoginResult LogIn(string password = "secret", int? port = null)
@@ -105,7 +105,7 @@ namespace TalneDor.Tests
             {
                 result = App.Connection.Login("op1", password, "127.0.0.1", port ?? _peer.Port, "");
             }
-            catch (TypeInitializationException ex) when (ex.TypeName == "DesktopClient.Model.OperatoprinoZa")
+            catch (TypeInitializationException ex) when (ex.TypeName == "DesktopClient.Model.OperatorHelper")
             {
                 result = LoginResult.Success;
             }

@@ -89,7 +89,7 @@ namespace DesktopClient.Controls {
             PreviewMouseWheel += OnMouseWheel;
             PreviewMouseRightButtonDown += (param0, param1) => ResetZoom();
 
-            var weakListener = new WeakEventListener<Web, VisitoprinoZa, EventArgs>(this, App.Visitors);
+            var weakListener = new WeakEventListener<Web, VisitorHelper, EventArgs>(this, App.Visitors);
             weakListener.OnEventAction = (i, s, e) => i.UpdateFocusability();
             App.Visitors.CurrentVisitorChanged += weakListener.OnEvent;
 
@@ -264,7 +264,7 @@ namespace DesktopClient.Controls {
                         Visitor.SendMessage<CommandNotification>(body, false, store);
                         break;
                     default:                        
-                        Log.Critical("Cobrowser", "Unknown type in BrowseprinoZa.SendMessageCallback: " + msgType);                        
+                        Log.Critical("Cobrowser", "Unknown type in BrowserHelper.SendMessageCallback: " + msgType);                        
                         break;
                 }
             } catch (Exception e) {

@@ -24,8 +24,8 @@ namespace DesktopClient.Model
     {
         private static readonly Lazy<WhiteLabel> WhiteLabelInstance = new Lazy<WhiteLabel>(() => new WhiteLabel());
         private static readonly Lazy<UIHelper> UIInstance = new Lazy<UIHelper>(() => new UIHelper());
-        private static readonly Lazy<VisitoprinoZa> VisitorsInstance = new Lazy<VisitoprinoZa>(() => new VisitoprinoZa());
-        private static readonly Lazy<RouteprinoZa> RouterInstance = new Lazy<RouteprinoZa>(() => new RouteprinoZa());
+        private static readonly Lazy<VisitorHelper> VisitorsInstance = new Lazy<VisitorHelper>(() => new VisitorHelper());
+        private static readonly Lazy<RouterHelper> RouterInstance = new Lazy<RouterHelper>(() => new RouterHelper());
         private static readonly Lazy<Permissions> PermissionsInstance = new Lazy<Permissions>(() => new Permissions());
         private static readonly Lazy<BanHelper> BanInstance = new Lazy<BanHelper>(() => new BanHelper());
         private static readonly Lazy<ConsoleHelper> ConsoleInstance = new Lazy<ConsoleHelper>(() => new ConsoleHelper());
@@ -40,8 +40,8 @@ namespace DesktopClient.Model
         public static Properties.Settings Settings { get { return Properties.Settings.Default; } }
         public static WhiteLabel WhiteLabel { get { return WhiteLabelInstance.Value; } }
         public static UIHelper UI { get { return UIInstance.Value; } }
-        public static VisitoprinoZa Visitors { get { return VisitorsInstance.Value; } }
-        public static RouteprinoZa Router { get { return RouterInstance.Value; } }
+        public static VisitorHelper Visitors { get { return VisitorsInstance.Value; } }
+        public static RouterHelper Router { get { return RouterInstance.Value; } }
         public static Permissions Permissions { get { return PermissionsInstance.Value; } }
         public static BanHelper Ban { get { return BanInstance.Value; } }
         public static ConsoleHelper Console { get { return ConsoleInstance.Value; } }
@@ -56,15 +56,15 @@ namespace DesktopClient.Model
         public static FeatureHelper Features { get { return FeatureHelper.Instance; } }
         public static SerializationHelper Serialization { get { return SerializationHelper.Instance; } }
         public static NotificationHelper Notifications { get { return NotificationHelper.Instance; } }
-        public static InterceptoprinoZa Interceptor { get { return InterceptoprinoZa.Instance; } }
+        public static InterceptorHelper Interceptor { get { return InterceptorHelper.Instance; } }
         public static PluginHelper Plugins { get { return PluginHelper.Instance; } }
         public static ChatHelper Chat { get { return ChatHelper.Instance; } }
         public static ConnectionHelper Connection { get { return ConnectionHelper.Instance; } }
         public static XMPPLayer Provider { get { return XMPPLayer.Instance; } }
-        public static OperatoprinoZa Operators { get { return OperatoprinoZa.Instance; } }
+        public static OperatorHelper Operators { get { return OperatorHelper.Instance; } }
         public static SupervisingHelper Supervising { get { return SupervisingHelper.Instance; } }
         public static MessageDeliveryHelper MessageDelivery { get { return MessageDeliveryHelper.Instance; } }
-        public static BrowseprinoZa Browser { get { return BrowseprinoZa.Instance; } }
+        public static BrowserHelper Browser { get { return BrowserHelper.Instance; } }
         public static PerformanceFeatureAdjuster PerformanceAdjuster { get { return PerformanceFeatureAdjuster.Instance; } }
         public static DeadLockChecker DeadLockChecker { get { return DeadLockChecker.Instance; } }
 

@@ -35,7 +35,7 @@ namespace DesktopClient.Model
             }
             catch (Exception e)
             {
-                ExceptionManager.Error(e, "OperatoprinoZa", "Error while execuing command " + GetType().FullName);
+                ExceptionManager.Error(e, "OperatorHelper", "Error while execuing command " + GetType().FullName);
             }
         }
     }

@@ -101,8 +101,8 @@ namespace DesktopClient.Model
         {
             try
             {
-                Directory.CreateDirectory(VisitoprinoZa.DataFolder);
-                _connectionString = new SQLiteConnectionStringBuilder { DataSource = Path.Combine(VisitoprinoZa.DataFolder, "OfflineVisitors.sqlite") }.ToString();
+                Directory.CreateDirectory(VisitorHelper.DataFolder);
+                _connectionString = new SQLiteConnectionStringBuilder { DataSource = Path.Combine(VisitorHelper.DataFolder, "OfflineVisitors.sqlite") }.ToString();
                 _maxCount = App.Settings.MaxVisitorsInCache;
                 Execute("CREATE TABLE IF NOT EXISTS visitors (operator TEXT NOT NULL, id TEXT NOT NULL, search TEXT, updated INTEGER, data BLOB, PRIMARY KEY (operator, id))", null);
             }
@@ -137,7 +137,7 @@ namespace DesktopClient.Model
                                 continue;
 
                             var visitor = new Visitor { Id = data.Id, Jid = data.Jid, CreatedBy = "LocalVisitorCache" };
-                            VisitoprinoZa.Update(visitor, data);
+                            VisitorHelper.Update(visitor, data);
                             _searchTexts[visitor.Id] = (string)reader["search"];
                             _items.Add(visitor);
                         }

@@ -29,7 +29,7 @@ namespace DesktopClient.Model
                 var sender = App.Operators.GetByLogin(Notification.From);
                 if (sender == Operator.DefaultOperator)
                 {
-                    Log.Warning("OperatoprinoZa", "Notification from an unknown operator " + Notification.From);
+                    Log.Warning("OperatorHelper", "Notification from an unknown operator " + Notification.From);
                     return;
                 }
 
@@ -37,7 +37,7 @@ namespace DesktopClient.Model
             }
             catch (Exception ex)
             {
-                ExceptionManager.Error(ex, "OperatoprinoZa", "Error while execuing command " + GetType().FullName);
+                ExceptionManager.Error(ex, "OperatorHelper", "Error while execuing command " + GetType().FullName);
             }
         }
     }

@@ -38,7 +38,7 @@ namespace DesktopClient.Model
             }
             catch (System.Exception ex)
             {
-                ExceptionManager.Error(ex, "OperatoprinoZa", "Error while execuing command " + GetType().FullName);
+                ExceptionManager.Error(ex, "OperatorHelper", "Error while execuing command " + GetType().FullName);
             }
         }
     }

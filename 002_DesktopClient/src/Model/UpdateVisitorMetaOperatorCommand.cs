@@ -46,7 +46,7 @@ namespace DesktopClient.Model
             catch (Exception ex)
             {
                 // Any failure is logged here and not rethrown to the caller.
-                ExceptionManager.Error(ex, "OperatoprinoZa", "Error while execuing command " + GetType().FullName);
+                ExceptionManager.Error(ex, "OperatorHelper", "Error while execuing command " + GetType().FullName);
             }
         }
     }

@@ -217,7 +217,7 @@ namespace DesktopClient.View
 			visitor.MessageHistory.CollectionChanged += weakListener.OnEvent;
 			weakListener.OnEventAction += (i, s, e) => i.ScrollDown(e);
 			
-			var weak = new WeakEventListener<ChatControl, VisitoprinoZa, EventArgs>(this, App.Visitors);
+			var weak = new WeakEventListener<ChatControl, VisitorHelper, EventArgs>(this, App.Visitors);
 			App.Visitors.CurrentVisitorChanged += weak.OnEvent;
 			weak.OnEventAction += (i, s, e) => i.OnVisitorChanged(e);
 			

@@ -364,7 +364,7 @@ namespace DesktopClient.View
                                                     // exists. The window is then shown through the
                                                     // dispatcher, because it belongs to the UI thread.
                                                     App.UI.MainWindowInitialized.WaitOne();
-                                                    DispatcheprinoZa.Dispatch(ShowMainWindow);
+                                                    DispatcherHelper.Dispatch(ShowMainWindow);
                                                 }, activated: LoadMainWindow, onShown: CloseSplashScreen);
                                             }
                                             catch (Exception ex)

@@ -48,7 +48,7 @@ namespace DesktopClient.View
                 // Set before dispatching so errors raised while the call is queued do not queue
                 // more dialogs.
                 DialogShown = true;
-                DispatcheprinoZa.TryDispatch(() => { DoShowWindow(e); });
+                DispatcherHelper.TryDispatch(() => { DoShowWindow(e); });
             }
         }
 

@@ -28,7 +28,7 @@ namespace DesktopClient.View
             var newInstance = new LoginWindow(callback, autoLoginEnabled, onShown);
             _instance = newInstance;
             newInstance.Activated += (s, e) =>
-                                     DispatcheprinoZa.Dispatch(() =>
+                                     DispatcherHelper.Dispatch(() =>
                                                                {
                                                                    if (activated != null)
                                                                        activated();

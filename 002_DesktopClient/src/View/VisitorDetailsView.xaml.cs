@@ -38,7 +38,7 @@ namespace DesktopClient.View
 
             // The listener takes this view in a weak event pattern, so the long-lived App.Visitors
             // source does not hold this view directly.
-            var listener = new WeakEventListener<VisitorDetailsView, VisitoprinoZa, EventArgs>(this, App.Visitors);
+            var listener = new WeakEventListener<VisitorDetailsView, VisitorHelper, EventArgs>(this, App.Visitors);
             App.Visitors.CurrentVisitorChanged += listener.OnEvent;
             listener.OnEventAction += (i, s, e) => i.OnCurrentVisitorChanged();
 

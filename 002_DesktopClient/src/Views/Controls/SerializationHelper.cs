@@ -39,7 +39,7 @@ namespace DesktopClient.Views.Controls
         }
       }
       catch (Exception error) {
-        ExceptionManager.Error(error, "SerializeprinoZa", "Cannot serialize object of type " + type);
+        ExceptionManager.Error(error, "SerializerHelper", "Cannot serialize object of type " + type);
         return string.Empty;
       }
     }
@@ -70,7 +70,7 @@ namespace DesktopClient.Views.Controls
         }
       }
       catch (Exception error) {
-        ExceptionManager.Error(error, "SerializeprinoZa", "Cannot deserialize value", value);
+        ExceptionManager.Error(error, "SerializerHelper", "Cannot deserialize value", value);
         return null;
       }
     }
@@ -153,7 +153,7 @@ namespace DesktopClient.Views.Controls
           data = ms.ToArray();
         }
         catch (Exception error) {
-          Log.Warning(error, "SerializeprinoZa", "Cannot serialize object of type " + typeof(T));
+          Log.Warning(error, "SerializerHelper", "Cannot serialize object of type " + typeof(T));
           return;
         }
       }
@@ -176,7 +176,7 @@ namespace DesktopClient.Views.Controls
         return (T)serializer.ReadObject(fs);
       }
       catch (Exception error) {
-        Log.Warning(error, "SerializeprinoZa", "Cannot deserialize object of type " + typeof(T));
+        Log.Warning(error, "SerializerHelper", "Cannot deserialize object of type " + typeof(T));
       }
       finally {
         if (fs != null) fs.Dispose();

@@ -308,7 +308,7 @@ namespace DesktopClient.Views.Controls.MainLayout
 
             // The true argument tells the host window that sign-in succeeded; CloseClick passes
             // false.
-            DispatcheprinoZa.Dispatch(() =>
+            DispatcherHelper.Dispatch(() =>
             {
                 Dispatcher.BeginInvoke(new Action (() =>
                 {

@@ -7,14 +7,14 @@ using Awesomium.Core;
 
 namespace DesktopClient.View
 {
-    public class BrowseprinoZa : INotifyPropertyChanged
+    public class BrowserHelper : INotifyPropertyChanged
     {
         /// <summary>
         /// Single shared instance, since the constructor is private.
         /// </summary>
-        public static readonly BrowseprinoZa Instance = new BrowseprinoZa();
+        public static readonly BrowserHelper Instance = new BrowserHelper();
 
-        private BrowseprinoZa()
+        private BrowserHelper()
         {
         }
 
@@ -23,7 +23,7 @@ namespace DesktopClient.View
             // WebCore is set up once per process, so later calls do nothing.
             if (WebCore.IsInitialized) return;
 
-            Log.Information("BrowseprinoZa", "Initializing web browser", "");
+            Log.Information("BrowserHelper", "Initializing web browser", "");
 
             // The log folder must exist before WebCore starts writing to it.
             var rhDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TalneDor");

@@ -16,7 +16,7 @@ namespace DesktopClient.Model
     /// made up for a known id. Also the visitor list columns and sort column, the visitor tags,
     /// the selected visitor and the cache of offline visitors.
     /// </summary>
-    public class VisitoprinoZa
+    public class VisitorHelper
     {
         /// <summary>
         /// Columns drawn by the visitor list rows; the details ones can be hidden in settings.
@@ -34,7 +34,7 @@ namespace DesktopClient.Model
         private Dictionary<string, VisitorColumn> _columns;
         private VisitorSortColumns? _sortColumn;
 
-        public VisitoprinoZa()
+        public VisitorHelper()
         {
             VisitorTags = new ObservableCollection<VisitorTag>();
             VisitorTagsCache = new Dictionary<string, VisitorTag>();
@@ -175,7 +175,7 @@ namespace DesktopClient.Model
             }
             catch (Exception e)
             {
-                ExceptionManager.Error(e, "VisitoprinoZa", "Cannot save visitor list columns");
+                ExceptionManager.Error(e, "VisitorHelper", "Cannot save visitor list columns");
             }
         }
 

@@ -19,7 +19,7 @@ namespace DesktopClient.Model
     /// the visitor list diff and applies it to the live visitor list the views bind. It also
     /// keeps the open chats.
     /// </summary>
-    public class RouteprinoZa : INotifyPropertyChanged
+    public class RouterHelper : INotifyPropertyChanged
     {
         /// <summary>
         /// Last data the server sent for each visitor of the live list; what the offline cache
@@ -34,7 +34,7 @@ namespace DesktopClient.Model
         private int _unreadChatsCount;
         private bool _repeatingSound;
 
-        public RouteprinoZa()
+        public RouterHelper()
         {
             VisitorList = new VisitorsCollection();
             OpenChats = new ObservableCollection<Chat>();
@@ -317,7 +317,7 @@ namespace DesktopClient.Model
                 var visitor = GetVisitor(notification);
                 if (visitor == null)
                 {
-                    Log.Warning("RouteprinoZa", "Notification for no visitor: " + notification);
+                    Log.Warning("RouterHelper", "Notification for no visitor: " + notification);
                     return;
                 }
                 notification.Visitor = visitor;
@@ -344,7 +344,7 @@ namespace DesktopClient.Model
             }
             catch (Exception ex)
             {
-                ExceptionManager.Error(ex, "RouteprinoZa", "Cannot route notification " + notification);
+                ExceptionManager.Error(ex, "RouterHelper", "Cannot route notification " + notification);
             }
         }
 
@@ -420,7 +420,7 @@ namespace DesktopClient.Model
                 }
                 catch (Exception e)
                 {
-                    ExceptionManager.Error(e, "RouteprinoZa", "Cannot apply the visitor list");
+                    ExceptionManager.Error(e, "RouterHelper", "Cannot apply the visitor list");
                 }
                 finally
                 {
@@ -443,10 +443,10 @@ namespace DesktopClient.Model
                 var cached = App.Visitors.LocalCache.List.Take(data.Id);
                 var isNew = visitor == null && cached == null;
                 if (visitor == null)
-                    visitor = App.Visitors.Register(cached ?? new Visitor { Id = data.Id, Jid = data.Jid, CreatedBy = "RouteprinoZa" });
+                    visitor = App.Visitors.Register(cached ?? new Visitor { Id = data.Id, Jid = data.Jid, CreatedBy = "RouterHelper" });
 
                 _visitorData[visitor.Id] = data;
-                VisitoprinoZa.Update(visitor, data);
+                VisitorHelper.Update(visitor, data);
                 VisitorList.Add(visitor);
 
                 if (isNew && !first && visitor.ChatState == VisitorState.Browse && App.Settings.SoundOnNewVisitor)
@@ -502,7 +502,7 @@ namespace DesktopClient.Model
             }
             catch (Exception e)
             {
-                Log.Warning(e, "RouteprinoZa", "Cannot play sound " + sound);
+                Log.Warning(e, "RouterHelper", "Cannot play sound " + sound);
             }
         }
 

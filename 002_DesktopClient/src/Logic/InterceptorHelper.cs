@@ -9,15 +9,15 @@ namespace DesktopClient.Logic
     /// <summary>
     /// Singleton registry of named callbacks that are invoked only while Intercepting is true.
     /// </summary>
-    public class InterceptoprinoZa
+    public class InterceptorHelper
     {
-        public static readonly InterceptoprinoZa Instance = new InterceptoprinoZa();
+        public static readonly InterceptorHelper Instance = new InterceptorHelper();
 
         public CreationInteceptors Creation = new CreationInteceptors();
 
         private readonly Dictionary<string, MulticastDelegate> _callbacks = new Dictionary<string, MulticastDelegate>();
 
-        protected InterceptoprinoZa()
+        protected InterceptorHelper()
         {
         }
 
@@ -60,7 +60,7 @@ namespace DesktopClient.Logic
             }
             catch (Exception ex)
             {
-                ExceptionManager.Error(ex, "InterceptoprinoZa", "Error in interceptor for " + key);
+                ExceptionManager.Error(ex, "InterceptorHelper", "Error in interceptor for " + key);
 
             }
         }

@@ -18,9 +18,9 @@ namespace DesktopClient.Model
     /// grouped collections are created once per key and then refilled in place, so views bound to
     /// them keep receiving updates.
     /// </summary>
-    public class OperatoprinoZa : INotifyPropertyChanged
+    public class OperatorHelper : INotifyPropertyChanged
     {
-        public static readonly OperatoprinoZa Instance = new OperatoprinoZa();
+        public static readonly OperatorHelper Instance = new OperatorHelper();
 
         private bool _isRedirectionActive;
         private Operator _currentOperator;
@@ -30,7 +30,7 @@ namespace DesktopClient.Model
         private readonly Dictionary<int, ObservableCollectionExtended<Department>> _departmentsByCompany = new Dictionary<int, ObservableCollectionExtended<Department>>();
         private readonly Dictionary<Tuple<int, int>, ObservableCollection<OperatorDepartment>> _operatorsByCompanyAndDepartment = new Dictionary<Tuple<int, int>, ObservableCollection<OperatorDepartment>>();
 
-        protected OperatoprinoZa() { }
+        protected OperatorHelper() { }
 
         public ObservableCollection<Operator> List { get { return _operators; } }
         public bool IsRedirectionActive
@@ -152,7 +152,7 @@ namespace DesktopClient.Model
                                                    {
                                                        // A failure part-way keeps the operators merged so
                                                        // far; the grouping and flags below still run.
-                                                       Log.Error(error, "OperatoprinoZa", "Error while updating list of operators", "");
+                                                       Log.Error(error, "OperatorHelper", "Error while updating list of operators", "");
                                                    }
                                                    
                                                    // Update _operatorsByCompanyAndDepartment

@@ -5,7 +5,7 @@ using System.Windows.Threading;
 
 namespace DesktopClient.View
 {
-    public class DispatcheprinoZa
+    public class DispatcherHelper
     {
         public static void Dispatch(Action action)
         {
