@@ -68,7 +68,7 @@ namespace TalneDor.Tests
     }
 
     /// <summary>
-    /// Start-up (jobs 8, 21): the settings it reads and stores, and the brand WhiteLabel.Load
+    /// Start-up: the settings it reads and stores, and the brand WhiteLabel.Load
     /// takes from the install folder and update.config. It shares its collection with the other
     /// tests that set the XDG_* variables, so none of them runs beside it.
     /// </summary>
@@ -343,7 +343,7 @@ namespace TalneDor.Tests
     }
 
     /// <summary>
-    /// The script console and macros (job 23), each run in a fresh domain with its own engine.
+    /// The script console and macros, each run in a fresh domain with its own engine.
     /// </summary>
     public class ClientScriptTests : IDisposable
     {

@@ -22,7 +22,7 @@ using Xunit;
 namespace TalneDor.Tests
 {
     /// <summary>
-    /// The client's network jobs (9, 12, 13) through ConnectionHelper, XMPPLayer and the XMPP packet
+    /// The client's network jobs through ConnectionHelper, XMPPLayer and the XMPP packet
     /// classes against XmppPeer on 127.0.0.1, up to the last class that loads under Mono:
     /// ConnectionHelper.Send, SendIQ and SendAndForget first read App.Debug, whose DebugHelper
     /// registers its hotkeys through the WPF UIHelper, so nothing goes out through them (init,
