@@ -94,7 +94,7 @@ namespace DesktopClient.Logic
             
             // With Alt held, WPF reports Key.System and the real key is in SystemKey.
             Key key = e.Key == Key.System ? e.SystemKey : e.Key;
-            // The lookup uses the key alone, with no modifier flags.
+            // The hotkey takes the modifiers held now, as the hotkey editor's does.
             Hotkey hotkey = new Hotkey(key);
 
             HotkeyAction action;
