@@ -184,7 +184,7 @@ namespace WeltaTra
 		{
 			try
 			{
-				var launcherSource = Path.Combine(UpdateConfig.BaseDir, UpdateConfig.CurrentVersion.ToString(), "TalneDorLauncher.exe");
+				var launcherSource = Path.Combine(UpdateConfig.BaseDir, UpdateConfig.CurrentVersion.ToString(), UpdateConfig.LauncherLegacyName);
 				if (!File.Exists(launcherSource))
 					return;
 				var launcherDestination = Path.Combine(UpdateConfig.BaseDir, UpdateConfig.LauncherExecutable);

@@ -375,8 +375,8 @@ namespace DesktopClient.Model
         {
             // Weights: 10 per visit, 1 per page, 1 per 20 s on site, +10 when the invitation was
             // accepted, -30 when it was rejected. Example: 2 visits, 5 pages and 100 s, accepted,
-            // give 20+5+5+10 = 40. MaxCustomFields serves here only as the number 10.
-            get { return Visits * MaxCustomFields + viewedPages + (int)TimeOnSite.TotalSeconds / 20 + (InviteState == InviteState.Accepted ? MaxCustomFields : 0)
+            // give 20+5+5+10 = 40.
+            get { return Visits * 10 + viewedPages + (int)TimeOnSite.TotalSeconds / 20 + (InviteState == InviteState.Accepted ? 10 : 0)
                                                                                                     + (InviteState == InviteState.Rejected ? -30 : 0); }
         }
 
@@ -1538,7 +1538,7 @@ namespace DesktopClient.Model
                 if (notification is TextMessage || notification is Cobrowse)
                 {
                     ChatState = VisitorState.Chat;
-                    BlockProperty("ChatState", MaxCustomFields);
+                    BlockProperty("ChatState", 10);
                 }
 
             SendSupervisingNotification(notification);
