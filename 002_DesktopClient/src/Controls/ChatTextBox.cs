@@ -545,10 +545,10 @@ namespace DesktopClient.Controls
 
         public static void AddToSelected(BaseNotification item)
         {
-            if (_selectedItems.ContainsKey((ISelectable)item))
+            if (_selectedItems.ContainsKey(item))
                 return;
             // Index -1 places the item before every dragged row, so drag trimming may drop it.
-            _selectedItems.Add((ISelectable)item, -1);
+            _selectedItems.Add(item, -1);
         }
 
         private static void InvalidateCallback(DependencyObject sender, DependencyPropertyChangedEventArgs e)

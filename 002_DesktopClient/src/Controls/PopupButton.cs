@@ -70,7 +70,7 @@ namespace DesktopClient.Controls
         #region PopupContent Property
         public object PopupContent
         {
-            get { return (object)GetValue(PopupContentProperty); }
+            get { return GetValue(PopupContentProperty); }
             set { SetValue(PopupContentProperty, value); }
         }
         public static readonly DependencyProperty PopupContentProperty =
@@ -100,7 +100,7 @@ namespace DesktopClient.Controls
         #region OpeningCommandParameter Property
         public object OpeningCommandParameter
         {
-            get { return (object)GetValue(OpeningCommandParameterProperty); }
+            get { return GetValue(OpeningCommandParameterProperty); }
             set { SetValue(OpeningCommandParameterProperty, value); }
         }
         public static readonly DependencyProperty OpeningCommandParameterProperty =

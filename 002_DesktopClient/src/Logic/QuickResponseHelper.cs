@@ -111,12 +111,12 @@ namespace DesktopClient.Logic
 
 			foreach (var tag in Tags)
 			{
-				AllItems.Add((object) QuickResponseAggregateContainer.Create(tag));
+				AllItems.Add(QuickResponseAggregateContainer.Create(tag));
 			}
 
 			foreach (var response in Items)
 			{
-				AllItems.Add((object) QuickResponseAggregateContainer.Create(response));
+				AllItems.Add(QuickResponseAggregateContainer.Create(response));
 			}
 		}
 

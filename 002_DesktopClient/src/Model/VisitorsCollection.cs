@@ -20,7 +20,7 @@ namespace DesktopClient.Model
         }
 
         public VisitorsCollection(IList<BaseVisitor> items)
-            : base((IEnumerable<BaseVisitor>)items)
+            : base(items)
         {
             // Seeds the id set from the initial items so later Add calls reject duplicates of
             // them.

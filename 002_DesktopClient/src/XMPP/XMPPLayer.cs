@@ -481,7 +481,7 @@ namespace DesktopClient.XMPP {
         /// </summary>
         bool InitializeVisitor(WebVisitor visitor, XmlElement element) {
             try {
-                visitor.Jid = JabberID.Parse(((JSNode)element).GetTag("jid"));
+                visitor.Jid = JabberID.Parse(element.GetTag("jid"));
                 visitor.Id = visitor.Jid.ToString().ToLower();
                 return true;
             }

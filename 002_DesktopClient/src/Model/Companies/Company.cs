@@ -51,7 +51,7 @@ namespace DesktopClient.Model.Companies
         {
             get
             {
-                return _operators ?? (_operators = new ListCollectionView((IList)App.Operators.List) { Filter = DoFilter });
+                return _operators ?? (_operators = new ListCollectionView(App.Operators.List) { Filter = DoFilter });
             }
         }
     }

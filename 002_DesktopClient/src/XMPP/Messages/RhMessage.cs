@@ -130,8 +130,8 @@ namespace DesktopClient.XMPP.Messages
                 if (body == null)
                     return;
 
-                XmlMessage = (XmlElement)message;
-                XmlBody = (XmlElement) body;
+                XmlMessage = message;
+                XmlBody = body;
 
                 // A missing or malformed mid gets a fresh Guid, so every parsed message has an id.
                 Mid = Guid.TryParse(body.GetAttribute("mid"), out var g) ? g : Guid.NewGuid();
