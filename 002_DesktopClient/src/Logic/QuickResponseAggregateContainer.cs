@@ -35,8 +35,7 @@ namespace DesktopClient.Logic
 
 		public static QuickResponseAggregateContainer Create(QuickResponseTag item)
 		{
-			var container = new QuickResponseAggregateContainer { Type = "tag", Children = BuildChildren(item), Tag = item, Color = App.QuickResponses.Colors.ContainsKey(item.MarkColor) ? App.QuickResponses.Colors[item.MarkColor].Item1 : App.QuickResponses.Colors[0].Item1 };
-			return container;
+			return new QuickResponseAggregateContainer { Type = "tag", Children = BuildChildren(item), Tag = item, Color = App.QuickResponses.Colors.ContainsKey(item.MarkColor) ? App.QuickResponses.Colors[item.MarkColor].Item1 : App.QuickResponses.Colors[0].Item1 };
 		}
 
 		private static List<QuickResponseAggregateContainer> BuildChildren(QuickResponseTag tag)

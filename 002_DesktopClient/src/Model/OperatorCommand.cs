@@ -92,8 +92,7 @@
                 string xmlBodyText = App.Serialization.Serialize(GetType(), this, true);
                 // Example: a BanVisitorOperatorCommand becomes
                 // "<<<command|BanVisitorOperatorCommand>>>" followed by its XML body.
-                string result = string.Format("<<<command|{0}>>>{1}", name, xmlBodyText);
-                return result;
+                return string.Format("<<<command|{0}>>>{1}", name, xmlBodyText);
             }
 
             public virtual void BeforeSend()

@@ -145,8 +145,7 @@ namespace DesktopClient.Model
             // Takes everything after the marker as the serialized body; the caller must pass a
             // packet that starts with the marker.
             var body = packet.Substring(SupervisingToken.Length);
-            var data = App.Serialization.Deserialize<SupervisingData>(body, null, true);
-            return data;
+            return App.Serialization.Deserialize<SupervisingData>(body, null, true);
         }
 
         public void Push(BaseNotification notification)

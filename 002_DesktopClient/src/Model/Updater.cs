@@ -188,8 +188,7 @@ namespace DesktopClient.Model
 		{
 			string tempFile = Path.GetRandomFileName ();
 			Directory.CreateDirectory (Path.Combine (Path.GetTempPath (), tempFile));
-			string filepath = Path.Combine (Path.GetTempPath (), tempFile, App.WhiteLabel.Updater);
-			return filepath;
+			return Path.Combine (Path.GetTempPath (), tempFile, App.WhiteLabel.Updater);
 		}
 
 		public static void StartUpdater(string file)

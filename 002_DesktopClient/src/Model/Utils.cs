@@ -107,8 +107,7 @@ namespace DesktopClient.Model
             timer.Start();
             // Cancelling the returned operation stops the timer; if act has already run, this does
             // nothing.
-            var aop = new TimeoutAsyncOperation(timer.Stop);
-            return aop;
+            return new TimeoutAsyncOperation(timer.Stop);
         }
 
         public static byte[] GZip(byte[] src)

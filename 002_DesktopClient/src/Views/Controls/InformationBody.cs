@@ -24,8 +24,7 @@ namespace DesktopClient.Views.Controls
 		/// </summary>
 		public static System.Windows.Documents.Block Create(Object item)
 		{
-			var view = new InformationBody() { DataContext = item };
-			return view;
+			return new InformationBody() { DataContext = item };
 		}
 
 		public override string ToString()

@@ -19,8 +19,7 @@ namespace DesktopClient.Views.Controls
 
 		public static RedirectSuccessfulBody Create(VisualRedirect notification)
 		{
-			var component = new RedirectSuccessfulBody(notification);
-			return component;
+			return new RedirectSuccessfulBody(notification);
 		}
 	}
 }

@@ -34,8 +34,7 @@ namespace DesktopClient.Views.Controls
           (XmlObjectSerializer)new DataContractSerializer(type);
         using (var memoryStream = new MemoryStream()) {
           serializer.WriteObject(memoryStream, obj);
-          var result = Encoding.UTF8.GetString(memoryStream.ToArray());
-          return result;
+          return Encoding.UTF8.GetString(memoryStream.ToArray());
         }
       }
       catch (Exception error) {
@@ -65,8 +64,7 @@ namespace DesktopClient.Views.Controls
           (XmlObjectSerializer)new DataContractJsonSerializer(type) :
           (XmlObjectSerializer)new DataContractSerializer(type);
         using (var memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(value))) {
-          var result = serializer.ReadObject(memoryStream);
-          return result;
+          return serializer.ReadObject(memoryStream);
         }
       }
       catch (Exception error) {
@@ -82,8 +80,7 @@ namespace DesktopClient.Views.Controls
         TypeName = notification.GetType().FullName,
         NotificationData = this.Serialize(notification.GetType(), notification, json: true),
       }).ToList();
-      var result = this.Serialize(container, json: true);
-      return result;
+      return this.Serialize(container, json: true);
     }
 
 
@@ -134,8 +131,7 @@ namespace DesktopClient.Views.Controls
           (XmlObjectSerializer)new DataContractJsonSerializer(type) :
           (XmlObjectSerializer)new DataContractSerializer(type);
         {
-          var result = serializer.ReadObject(memoryStream);
-          return result;
+          return serializer.ReadObject(memoryStream);
         }
       }
     }

@@ -14,8 +14,7 @@ namespace DesktopClient.Views.Dialogs
 
         public static Window Create(Operator @operator)
         {
-            var window = new OperatorDialogWindow(@operator);
-            return window;
+            return new OperatorDialogWindow(@operator);
         }
 
         public OperatorDialogWindow( Operator @operator )

@@ -117,8 +117,7 @@ namespace DesktopClient.Views.Controls.VisitorsTab
 			get 
 			{ 
 				var deserialized = App.Serialization.Deserialize<ClientNameField>(App.Settings.SelectedNameField, ClientNameField.Default);
-				var result = ClientNameField.CheckForDefault(deserialized);
-				return result;
+				return ClientNameField.CheckForDefault(deserialized);
 			}
 			set { App.Settings.SelectedNameField = App.Serialization.Serialize(value); }
 		}
