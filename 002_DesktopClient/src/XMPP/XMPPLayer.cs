@@ -22,7 +22,6 @@ using System.Text;
 using System.Threading;
 using System.Windows.Threading;
 using System.Xml;
-using JSNode = System.Xml.XmlElement;
 using Coversant.SoapBox.Core.IQ;
 using Coversant.SoapBox.Core.Message;
 
@@ -203,7 +202,7 @@ namespace DesktopClient.XMPP {
                     // NotConnectedException.
                     if (answer != null && App.Connection.IsConnected) {
                         try {
-                            JSNode query = answer.Payload["query"];
+                            XmlElement query = answer.Payload["query"];
                             if (query == null) {
                                 throw new Exception("Error: init IQ was returned empty");
                             }
@@ -257,7 +256,7 @@ namespace DesktopClient.XMPP {
 
                             var licenses = query["licenses"];
                             if (licenses != null) {
-                                foreach (JSNode liense in licenses.GetElementsByTagName("license")) {
+                                foreach (XmlElement liense in licenses.GetElementsByTagName("license")) {
                                     var license = new EvaluationLicense {
                                         Type = (EvaluationType)liense.GetTagEnum<EvaluationType>("type"),
                                         Product = (Product)liense.GetTagEnum<Product>("product"),
@@ -272,7 +271,7 @@ namespace DesktopClient.XMPP {
 
                             var permissions = query["permissions"];
                             if (permissions != null) {
-                                foreach (JSNode permission in permissions.GetElementsByTagName("permission")) {
+                                foreach (XmlElement permission in permissions.GetElementsByTagName("permission")) {
                                     var pt = permission.GetAttribute("type");
                                     switch (pt) {
                                         case "SHOW_OTHER_OPERATORS_STATS":
@@ -293,7 +292,7 @@ namespace DesktopClient.XMPP {
                                 // "B") give company 7 with departments 1 and 2, and company 8 with
                                 // department 3. The same id under two different names would
                                 // produce two companies.
-                                session.Companies = (from tag in departments.GetElementsByTagName("department").Cast<JSNode>()
+                                session.Companies = (from tag in departments.GetElementsByTagName("department").Cast<XmlElement>()
                                                      select new {
                                                          DepartmentId = tag.GetTagInt("department_id"),
                                                          DepartmentName = tag.GetTag("department_name"),
@@ -445,7 +444,7 @@ namespace DesktopClient.XMPP {
                             
                             //companies Add
                             var visitors = query["visitors"].GetElementsByTagName("visitor");
-                            foreach (JSNode visitorNode in visitors) {
+                            foreach (XmlElement visitorNode in visitors) {
                                 var visitor = new WebVisitor();
                                 if (!InitializeVisitor(visitor, visitorNode))
                                     continue;
@@ -535,7 +534,7 @@ namespace DesktopClient.XMPP {
 
                 var keysNode = stanza["keys"];
                 if (keysNode != null) {
-                    foreach (JSNode keyNode in keysNode.GetElementsByTagName("key")) {
+                    foreach (XmlElement keyNode in keysNode.GetElementsByTagName("key")) {
                         var column = new CustomColumn {
                             Name = keyNode.GetTag("name"),
                             Value = keyNode.GetTag("value"),
@@ -639,9 +638,9 @@ namespace DesktopClient.XMPP {
                 var answer = App.Connection.Send(request) as IQResultResponse;
                 var result = new List<Operator>();
                 if (answer != null) {
-                    foreach (JSNode operatorJnode in answer.Payload.GetElementsByTagName("operator")) {
+                    foreach (XmlElement operatorNode in answer.Payload.GetElementsByTagName("operator")) {
                         try {
-                            var login = operatorJnode.GetTag("login").ToLowerInvariant();
+                            var login = operatorNode.GetTag("login").ToLowerInvariant();
                             var @operator = App.Operators.GetByLogin(login);
                             if (@operator == Operator.DefaultOperator) {
                                 @operator = new Operator { Login = login };
@@ -649,14 +648,14 @@ namespace DesktopClient.XMPP {
                             // Added before its fields are set, so an operator whose parsing fails
                             // midway stays in the result, partly updated.
                             result.Add(@operator);
-                            @operator.Description = operatorJnode.GetTag("description");
-                            @operator.Status = (OnlineState)operatorJnode.GetTagEnum<OnlineState>("status");
-                            @operator.Name = operatorJnode.GetTag("displayName");
-                            @operator.ImagePath = operatorJnode.GetTag("avatar");
+                            @operator.Description = operatorNode.GetTag("description");
+                            @operator.Status = (OnlineState)operatorNode.GetTagEnum<OnlineState>("status");
+                            @operator.Name = operatorNode.GetTag("displayName");
+                            @operator.ImagePath = operatorNode.GetTag("avatar");
                             // True unless the tag is literally "false", so an absent tag means on
                             // desktop.
-                            @operator.OnDesktop = operatorJnode.GetTag("onDesktop") != "false";
-                            var department = operatorJnode.GetTag("departments");
+                            @operator.OnDesktop = operatorNode.GetTag("onDesktop") != "false";
+                            var department = operatorNode.GetTag("departments");
                             if (!string.IsNullOrEmpty(department)) {
                                 // Department ids separated by single spaces, parsed with the same
                                 // rules as mydepartments.
@@ -664,7 +663,7 @@ namespace DesktopClient.XMPP {
                             }
                         }
                         catch (Exception e) {
-                            ExceptionManager.LogException(e, "XMPPLayer", "Cannot parse operator: " + operatorJnode.OuterXml);
+                            ExceptionManager.LogException(e, "XMPPLayer", "Cannot parse operator: " + operatorNode.OuterXml);
                         }
                     }
                     App.Miscalenious.DoOnUIThreadAsync(() => callback(result));
