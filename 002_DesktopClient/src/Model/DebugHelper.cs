@@ -241,10 +241,7 @@ namespace DesktopClient.Model
                     // input between openings.
                     foreach (var item in App.Router.VisitorList.OfType<Visitor>().ToList().Take(10))
                     {
-                        // The copy gives each queued closure its own visitor, however the loop
-                        // variable is captured.
-                        var item1 = item;
-                        App.Miscalenious.DoOnUIThreadAsync(() => item1.OpenChat(), DispatcherPriority.ApplicationIdle);
+                        App.Miscalenious.DoOnUIThreadAsync(() => item.OpenChat(), DispatcherPriority.ApplicationIdle);
                     }
                 }, false, false, false);
         }

@@ -124,27 +124,26 @@ namespace DesktopClient.Model
                                                        // operators missing from this result stay in List.
                                                        foreach (var @operator in operators.OrderBy(c => c.Name))
                                                        {
-                                                           var oper = @operator; // to save it from closure call
-                                                           var op = List.FirstOrDefault(c => c.Login == oper.Login);
+                                                           var op = List.FirstOrDefault(c => c.Login == @operator.Login);
 
                                                            // The signed-in user is never added to List; only an
                                                            // exact match with the lower-cased UserLogin becomes
                                                            // CurrentOperator.
-                                                           if (op == null && oper.Login != App.Connection.UserLogin.ToLowerInvariant())
+                                                           if (op == null && @operator.Login != App.Connection.UserLogin.ToLowerInvariant())
                                                            {
-                                                               List.Add(oper);
+                                                               List.Add(@operator);
                                                            
                                                            }
-                                                           else if (oper.Login == App.Connection.UserLogin.ToLowerInvariant())
+                                                           else if (@operator.Login == App.Connection.UserLogin.ToLowerInvariant())
                                                            {
-                                                               CurrentOperator = oper;
+                                                               CurrentOperator = @operator;
                                                            }
 
                                                            // Known operators are updated in place so objects
                                                            // already bound or held keep their identity.
                                                            if (op != null)
                                                            {
-                                                               op.CopyFrom(oper);
+                                                               op.CopyFrom(@operator);
                                                            }
                                                        }
                                                    }

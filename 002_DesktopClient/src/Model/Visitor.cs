@@ -2213,8 +2213,7 @@ namespace DesktopClient.Model
                     OldOperator = CurrentOperator
                 };
 
-                var rply = App.Connection.Send(iq);
-                var answer = rply as IQResultResponse;
+                var answer = App.Connection.Send(iq) as IQResultResponse;
                 if (answer != null)
                     App.Miscalenious.DoOnUIThreadAsync(() =>
                     {

@@ -284,8 +284,7 @@ namespace DesktopClient.View
 
         private void CurrentVisitorChanged(object sender, EventArgs e)
         {
-            var newIsCurrent = Visitor == App.Visitors.Current;
-            IsCurrent = newIsCurrent;
+            IsCurrent = Visitor == App.Visitors.Current;
             if (IsCurrent)
             {
                 if (_web == null)

@@ -113,24 +113,24 @@ namespace DesktopClient.View
         /// </summary>
         private void LoadSettings()
         {
-            var sim = App.Serialization.Deserialize<LogWindowSettings>(App.Settings.LogWindowSettings, new LogWindowSettings(), true);
-            ConnectionLogItem.ShowHTTP = sim.ShowHttp;
-            ConnectionLogItem.ShowXMPP = sim.ShowXmpp;
-            ConnectionLogItem.ShowIQ = sim.ShowIq;
-            ConnectionLogItem.ShowVisitorList = sim.ShowVisitorIq;
-            ConnectionLogItem.ShowMessage = sim.ShowMessage;
-            ConnectionLogItem.ShowOther = sim.ShowOther;
-            ConnectionLogItem.ShowSupervising = sim.ShowSupervising;
-            ConnectionLogItem.ShowConfirmations = sim.ShowConfirmation;
-            ConnectionLogItem.ShowCobrowse = sim.ShowCobrowse;
-            tab.SelectedIndex = sim.ActiveTab;
+            var settings = App.Serialization.Deserialize<LogWindowSettings>(App.Settings.LogWindowSettings, new LogWindowSettings(), true);
+            ConnectionLogItem.ShowHTTP = settings.ShowHttp;
+            ConnectionLogItem.ShowXMPP = settings.ShowXmpp;
+            ConnectionLogItem.ShowIQ = settings.ShowIq;
+            ConnectionLogItem.ShowVisitorList = settings.ShowVisitorIq;
+            ConnectionLogItem.ShowMessage = settings.ShowMessage;
+            ConnectionLogItem.ShowOther = settings.ShowOther;
+            ConnectionLogItem.ShowSupervising = settings.ShowSupervising;
+            ConnectionLogItem.ShowConfirmations = settings.ShowConfirmation;
+            ConnectionLogItem.ShowCobrowse = settings.ShowCobrowse;
+            tab.SelectedIndex = settings.ActiveTab;
         }
 
         private void SaveSettings()
         {
             // ConnectionLogItem filters are static, so they are shared by every item and every
             // window.
-            var sim = new LogWindowSettings
+            var settings = new LogWindowSettings
                 {
                     ShowHttp = ConnectionLogItem.ShowHTTP,
                     ShowXmpp = ConnectionLogItem.ShowXMPP,
@@ -143,7 +143,7 @@ namespace DesktopClient.View
                     ShowCobrowse = ConnectionLogItem.ShowCobrowse,
                     ActiveTab = tab.SelectedIndex
                 };
-            App.Settings.LogWindowSettings = App.Serialization.Serialize(sim, true);
+            App.Settings.LogWindowSettings = App.Serialization.Serialize(settings, true);
             App.Settings.Save();
         }
 

@@ -124,8 +124,7 @@ namespace DesktopClient.XMPP
             {
                 // Each probe writes its result back into the shared config object, so Success is
                 // set from a background thread.
-                var config1 = config;
-                config1.CheckConnection(ok => config1.Success = ok);
+                config.CheckConnection(ok => config.Success = ok);
             }
         }
 

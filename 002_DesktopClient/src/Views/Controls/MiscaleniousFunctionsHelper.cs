@@ -451,8 +451,8 @@ namespace DesktopClient.Views.Controls
             {
                 // On success the server response body is decoded as UTF-8 and passed to the
                 // callback.
-                var bytes = Encoding.UTF8.GetString(e.Result);
-                callback(true, bytes);
+                var response = Encoding.UTF8.GetString(e.Result);
+                callback(true, response);
             }
             else
             {
