@@ -286,6 +286,9 @@ namespace TalneDor.Tests
             Assert.Equal(RhMessageType.Typing, receive("content='typing'", "<body>Hel</body>").NotificationType);
             Assert.IsType<RhFileMessage>(receive("", link));
             Assert.Equal(typeof(RhMessage), receive("content='typing'", link).GetType());
+            // A content that names no type, like the rename this client sends, is a custom message.
+            var rename = receive("content='rename' displayName='Ann'", "<body>Bob</body>");
+            Assert.Equal(new object[] { RhMessageType.Custom, "Ann" }, new object[] { rename.NotificationType, rename.DisplayName });
 
             var command = receive("content='desktop-command'", "<body>{\"type\":\"invitationAccepted\",\"value\":\"{\\\"id\\\":\\\"7\\\"}\"}</body>");
             Assert.Equal(RhMessageType.DesktopCommand, command.NotificationType);

@@ -144,9 +144,9 @@ namespace DesktopClient.XMPP.Messages
                 var content = message.GetAttribute("content").Replace("-", "");
                 if (!string.IsNullOrEmpty(content))
                 {
-                    // An unknown content value throws here, which aborts the rest of the parsing
-                    // and is only logged.
-                    NotificationType = (RhMessageType)Enum.Parse(typeof(RhMessageType), content, true);
+                    // A content value that names no type (a custom one, such as "rename") makes a
+                    // Custom message.
+                    NotificationType = Enum.TryParse(content, true, out RhMessageType type) ? type : RhMessageType.Custom;
                 }
                 else
                 {
@@ -317,10 +317,9 @@ namespace DesktopClient.XMPP.Messages
             var root = XML.DocumentElement;
             if (root == null) return false;
             var body = root["body"];
-            // Uses the same dash-stripping type lookup as SetProperties; an unknown type throws
-            // here.
+            // Uses the same dash-stripping type lookup as SetProperties; an unknown type is Custom.
             var content = root.GetAttribute("content").Replace("-", "");
-            var notificationType = !string.IsNullOrEmpty(content) ? (RhMessageType)Enum.Parse(typeof(RhMessageType), content, true) : RhMessageType.Normal;
+            var notificationType = !string.IsNullOrEmpty(content) ? (Enum.TryParse(content, true, out RhMessageType type) ? type : RhMessageType.Custom) : RhMessageType.Normal;
             var validPrefixes = new[] { "http://data.talnedor.example/", "https://data.talnedor.example/", "http://media.talnedor.example/", "https://media.talnedor.example/" };
             // Only plain messages count; typed messages with a link body stay ordinary RhMessages.
             if (!string.IsNullOrEmpty(body.InnerText) && notificationType == RhMessageType.Normal &&
