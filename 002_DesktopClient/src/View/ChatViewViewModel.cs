@@ -372,6 +372,7 @@ namespace DesktopClient.View
 
 		public void Dispose()
 		{
+			_typingTimer.Stop();
 			App.Hotkeys.UnregisterActionCallback(HotkeyAction.RedirectToOperator, RedirectToOperator);
 			App.Hotkeys.UnregisterActionCallback(HotkeyAction.QuickResponse, _quickResponseHotkey);
 

@@ -164,7 +164,7 @@ namespace DesktopClient.Views.Controls
                     timer.Tick += (s, e) => 
                     {
                         timer.Stop();
-                        action();
+                        actionFinal();
                     };
                     timer.IsEnabled = true;
                     timer.Start();
@@ -371,6 +371,8 @@ namespace DesktopClient.Views.Controls
         /// </summary>
         public void DoOnce(Action action, string key, Action onError = null)
         {
+            // The check and the claim are made under one lock, so two callers cannot both pass.
+            lock (_actionsToDoOnce)
             try
             {
                 lock (_actionsToDoOnce)
@@ -398,6 +400,8 @@ namespace DesktopClient.Views.Controls
 
         public void DoOnceAsync(Action action, string key, Action onError = null)
         {
+            // The check and the claim are made under one lock, so two callers cannot both pass.
+            lock (_actionsToDoOnce)
             try
             {
                 lock (_actionsToDoOnce)
